@@ -1,0 +1,7 @@
+namespace EvvaDex.Core;
+
+public enum PodcastMediaKind
+{
+    Audio,
+    Video
+}
