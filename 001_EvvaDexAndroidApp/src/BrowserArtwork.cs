@@ -13,7 +13,7 @@ sealed class BrowserArtwork : IDisposable
     /// </summary>
     readonly SemaphoreSlim slots = new(3);
     CancellationTokenSource page = new();
-    readonly List<Android.Graphics.Bitmap> images = [];
+    readonly List<global::Android.Graphics.Bitmap> images = [];
     readonly SemaphoreSlim localSlot = new(1);
 
     public BrowserArtwork()
@@ -24,7 +24,7 @@ sealed class BrowserArtwork : IDisposable
         { Timeout = TimeSpan.FromSeconds(8) };
     }
 
-    public async Task LoadLocal(Android.Content.Context context, Android.Widget.ImageView target,
+    public async Task LoadLocal(global::Android.Content.Context context, global::Android.Widget.ImageView target,
         string location, bool audio)
     {
         // Only content: URIs are read; any other location is ignored without error.
@@ -42,19 +42,19 @@ sealed class BrowserArtwork : IDisposable
             {
                 token.ThrowIfCancellationRequested();
                 using var retriever = new Android.Media.MediaMetadataRetriever();
-                retriever.SetDataSource(context, Android.Net.Uri.Parse(location));
+                retriever.SetDataSource(context, global::Android.Net.Uri.Parse(location));
                 // Videos on API 27 and later get a scaled frame from time zero; audio, and older
                 // systems, fall back to the embedded picture.
                 if (!audio && OperatingSystem.IsAndroidVersionAtLeast(27))
                 {
                     return retriever.GetScaledFrameAtTime(
-                        0, Android.Media.Option.ClosestSync, 256, 144);
+                        0, global::Android.Media.Option.ClosestSync, 256, 144);
                 }
                 var embedded = retriever.GetEmbeddedPicture();
                 // Embedded pictures over 4 MiB are skipped before any decoding.
                 if (embedded is null || embedded.Length > 4 * 1024 * 1024) return null;
                 using var bounds = new Android.Graphics.BitmapFactory.Options { InJustDecodeBounds = true };
-                Android.Graphics.BitmapFactory.DecodeByteArray(embedded, 0, embedded.Length, bounds);
+                global::Android.Graphics.BitmapFactory.DecodeByteArray(embedded, 0, embedded.Length, bounds);
                 // Decoding bounds only first rejects corrupt headers and images wider or taller
                 // than 16384 before pixels are allocated.
                 if (bounds.OutWidth <= 0 || bounds.OutHeight <= 0 ||
@@ -65,7 +65,7 @@ sealed class BrowserArtwork : IDisposable
                 while (bounds.OutWidth / sample > 256 || bounds.OutHeight / sample > 256)
                     sample *= 2;
                 using var sampled = new Android.Graphics.BitmapFactory.Options { InSampleSize = sample };
-                return Android.Graphics.BitmapFactory.DecodeByteArray(
+                return global::Android.Graphics.BitmapFactory.DecodeByteArray(
                     embedded, 0, embedded.Length, sampled);
             }, token);
             if (bitmap is null) return;
@@ -102,7 +102,7 @@ sealed class BrowserArtwork : IDisposable
         images.Clear();
     }
 
-    public async Task Load(Android.Widget.ImageView target, string address)
+    public async Task Load(global::Android.Widget.ImageView target, string address)
     {
         // Only absolute https addresses without user info are fetched.
         if (!Uri.TryCreate(address, UriKind.Absolute, out var uri) ||
@@ -140,14 +140,14 @@ sealed class BrowserArtwork : IDisposable
             var bitmap = await Task.Run(() =>
             {
                 using var bounds = new Android.Graphics.BitmapFactory.Options { InJustDecodeBounds = true };
-                Android.Graphics.BitmapFactory.DecodeByteArray(bytes, 0, bytes.Length, bounds);
+                global::Android.Graphics.BitmapFactory.DecodeByteArray(bytes, 0, bytes.Length, bounds);
                 if (bounds.OutWidth <= 0 || bounds.OutHeight <= 0 ||
                     bounds.OutWidth > 16384 || bounds.OutHeight > 16384) return null;
                 var sample = 1;
                 while (bounds.OutWidth / sample > 256 || bounds.OutHeight / sample > 256)
                     sample *= 2;
                 using var options = new Android.Graphics.BitmapFactory.Options { InSampleSize = sample };
-                return Android.Graphics.BitmapFactory.DecodeByteArray(
+                return global::Android.Graphics.BitmapFactory.DecodeByteArray(
                     bytes, 0, bytes.Length, options);
             }, token);
             if (bitmap is null) return;

@@ -4,20 +4,20 @@ namespace EvvaDex.AndroidApp;
 /// Paints a button face: a diagonal two-colour gradient, a vertical gloss, an accent border and a
 /// top highlight line; backdrop mode paints only the flat gradient edge to edge.
 /// </summary>
-sealed class GlossSurfaceDrawable(Android.Graphics.Color left, Android.Graphics.Color right,
-    Android.Graphics.Color accent, float density, bool selected = false,
-    bool focused = false, bool backdrop = false) : Android.Graphics.Drawables.Drawable
+sealed class GlossSurfaceDrawable(global::Android.Graphics.Color left, global::Android.Graphics.Color right,
+    global::Android.Graphics.Color accent, float density, bool selected = false,
+    bool focused = false, bool backdrop = false) : global::Android.Graphics.Drawables.Drawable
 {
-    Android.Graphics.Color left = left, right = right, accent = accent;
+    global::Android.Graphics.Color left = left, right = right, accent = accent;
     float density = density;
     bool selected = selected, focused = focused, backdrop = backdrop;
     int opacity = byte.MaxValue;
 
-    public override void Draw(Android.Graphics.Canvas canvas)
+    public override void Draw(global::Android.Graphics.Canvas canvas)
     {
         if (Bounds.Width() <= 0 || Bounds.Height() <= 0) return;
         using var paint = new Android.Graphics.Paint(
-            Android.Graphics.PaintFlags.AntiAlias | Android.Graphics.PaintFlags.Dither);
+            global::Android.Graphics.PaintFlags.AntiAlias | global::Android.Graphics.PaintFlags.Dither);
         var inset = backdrop ? 0 : 2 * density;
         using var area = new Android.Graphics.RectF(Bounds.Left + inset, Bounds.Top + inset,
             Bounds.Right - inset, Bounds.Bottom - inset);
@@ -25,44 +25,44 @@ sealed class GlossSurfaceDrawable(Android.Graphics.Color left, Android.Graphics.
         // Selected faces are brightened by 10 percent and plain ones dimmed to 82 percent; a
         // channel of 240 selected becomes 264, which Argb is relied on to accept.
         var strength = backdrop ? 1 : selected ? 1.1f : .82f;
-        Android.Graphics.Color Tone(Android.Graphics.Color color) => Android.Graphics.Color.Argb(
+        global::Android.Graphics.Color Tone(global::Android.Graphics.Color color) => global::Android.Graphics.Color.Argb(
             opacity, (int)(color.R * strength), (int)(color.G * strength), (int)(color.B * strength));
         using var lower = new Android.Graphics.LinearGradient(area.Left, area.Top, area.Right, area.Bottom,
-            Tone(left), Tone(right), Android.Graphics.Shader.TileMode.Clamp);
+            Tone(left), Tone(right), global::Android.Graphics.Shader.TileMode.Clamp);
         paint.SetShader(lower);
         canvas.DrawRoundRect(area, radius, radius, paint);
         paint.SetShader(null);
         if (backdrop) return;
         using var shade = new Android.Graphics.LinearGradient(0, area.Top, 0, area.Bottom,
-            [Android.Graphics.Color.Argb(38 * opacity / 255, 255, 255, 255).ToArgb(),
-             Android.Graphics.Color.Argb(7 * opacity / 255, 255, 255, 255).ToArgb(),
-             Android.Graphics.Color.Transparent.ToArgb(),
-             Android.Graphics.Color.Argb(54 * opacity / 255, 0, 0, 0).ToArgb()],
-            [0, .22f, .48f, 1], Android.Graphics.Shader.TileMode.Clamp);
+            [global::Android.Graphics.Color.Argb(38 * opacity / 255, 255, 255, 255).ToArgb(),
+             global::Android.Graphics.Color.Argb(7 * opacity / 255, 255, 255, 255).ToArgb(),
+             global::Android.Graphics.Color.Transparent.ToArgb(),
+             global::Android.Graphics.Color.Argb(54 * opacity / 255, 0, 0, 0).ToArgb()],
+            [0, .22f, .48f, 1], global::Android.Graphics.Shader.TileMode.Clamp);
         paint.SetShader(shade);
         canvas.DrawRoundRect(area, radius, radius, paint);
         paint.SetShader(null);
-        paint.SetStyle(Android.Graphics.Paint.Style.Stroke);
+        paint.SetStyle(global::Android.Graphics.Paint.Style.Stroke);
         // Selected or focused faces get a wide faint accent halo under the sharper border drawn
         // next.
         if (selected || focused)
         {
-            paint.Color = Android.Graphics.Color.Argb(35 * opacity / 255,
+            paint.Color = global::Android.Graphics.Color.Argb(35 * opacity / 255,
                 accent.R, accent.G, accent.B);
             paint.StrokeWidth = 4 * density;
             canvas.DrawRoundRect(area, radius, radius, paint);
         }
         paint.Color = focused
-            ? Android.Graphics.Color.Argb(opacity, 255, 255, 255)
-            : Android.Graphics.Color.Argb((selected ? 210 : 85) * opacity / 255,
+            ? global::Android.Graphics.Color.Argb(opacity, 255, 255, 255)
+            : global::Android.Graphics.Color.Argb((selected ? 210 : 85) * opacity / 255,
                 accent.R, accent.G, accent.B);
         paint.StrokeWidth = (focused ? 2 : selected ? 1.5f : .7f) * density;
         canvas.DrawRoundRect(area, radius, radius, paint);
         using var edge = new Android.Graphics.LinearGradient(area.Left, 0, area.Right, 0,
-            [Android.Graphics.Color.Transparent.ToArgb(),
-             Android.Graphics.Color.Argb((selected ? 185 : 110) * opacity / 255, 255, 255, 255).ToArgb(),
-             Android.Graphics.Color.Transparent.ToArgb()],
-            [0, .35f, 1], Android.Graphics.Shader.TileMode.Clamp);
+            [global::Android.Graphics.Color.Transparent.ToArgb(),
+             global::Android.Graphics.Color.Argb((selected ? 185 : 110) * opacity / 255, 255, 255, 255).ToArgb(),
+             global::Android.Graphics.Color.Transparent.ToArgb()],
+            [0, .35f, 1], global::Android.Graphics.Shader.TileMode.Clamp);
         paint.SetShader(edge);
         paint.StrokeWidth = density;
         // The highlight stops short of the corners by the radius so it stays inside the rounded
@@ -81,6 +81,6 @@ sealed class GlossSurfaceDrawable(Android.Graphics.Color left, Android.Graphics.
     /// <summary>
     /// Colour filters are ignored; only SetAlpha changes how the face is painted.
     /// </summary>
-    public override void SetColorFilter(Android.Graphics.ColorFilter? filter) { }
-    public override int Opacity => (int)Android.Graphics.Format.Translucent;
+    public override void SetColorFilter(global::Android.Graphics.ColorFilter? filter) { }
+    public override int Opacity => (int)global::Android.Graphics.Format.Translucent;
 }

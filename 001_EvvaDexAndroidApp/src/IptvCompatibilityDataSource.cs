@@ -14,12 +14,12 @@ public sealed class IptvCompatibilityDataSource(CancellationToken session)
     bool opened;
     long remaining;
 
-    public override Android.Net.Uri? Uri
+    public override global::Android.Net.Uri? Uri
     {
         get
         {
             var uri = transport?.FinalUri;
-            return uri is null ? null : Android.Net.Uri.Parse(uri.AbsoluteUri);
+            return uri is null ? null : global::Android.Net.Uri.Parse(uri.AbsoluteUri);
         }
     }
 

@@ -4,13 +4,13 @@ namespace EvvaDex.AndroidApp;
 /// Jukebox cabinet frame drawn in a fixed 1000 by 600 space scaled to the bounds; finish picks the
 /// accent rail colours.
 /// </summary>
-sealed class JukeboxCabinetDrawable(Android.Graphics.Drawables.Drawable? interior = null,
-    int finish = 0) : Android.Graphics.Drawables.Drawable
+sealed class JukeboxCabinetDrawable(global::Android.Graphics.Drawables.Drawable? interior = null,
+    int finish = 0) : global::Android.Graphics.Drawables.Drawable
 {
-    Android.Graphics.Drawables.Drawable? interior = interior;
+    global::Android.Graphics.Drawables.Drawable? interior = interior;
     int finish = finish;
 
-    public override void Draw(Android.Graphics.Canvas canvas)
+    public override void Draw(global::Android.Graphics.Canvas canvas)
     {
         if (Bounds.Width() <= 0 || Bounds.Height() <= 0) return;
         canvas.Save();
@@ -25,10 +25,10 @@ sealed class JukeboxCabinetDrawable(Android.Graphics.Drawables.Drawable? interio
         cabinet.CubicTo(850, 12, 982, 35, 982, 160);
         cabinet.LineTo(982, 585); cabinet.Close();
         using var body = new Android.Graphics.LinearGradient(0, 0, 1000, 600,
-            [Android.Graphics.Color.Rgb(61, 8, 14).ToArgb(),
-             Android.Graphics.Color.Rgb(14, 8, 10).ToArgb(),
-             Android.Graphics.Color.Rgb(53, 10, 16).ToArgb()],
-            null, Android.Graphics.Shader.TileMode.Clamp);
+            [global::Android.Graphics.Color.Rgb(61, 8, 14).ToArgb(),
+             global::Android.Graphics.Color.Rgb(14, 8, 10).ToArgb(),
+             global::Android.Graphics.Color.Rgb(53, 10, 16).ToArgb()],
+            null, global::Android.Graphics.Shader.TileMode.Clamp);
         paint.SetShader(body); canvas.DrawPath(cabinet, paint); paint.SetShader(null);
         // The interior is clipped to the cabinet outline and gets its bounds overwritten each
         // draw, in cabinet units.
@@ -57,32 +57,32 @@ sealed class JukeboxCabinetDrawable(Android.Graphics.Drawables.Drawable? interio
         Rail(canvas, paint, 65, 49, 4, ["#151A1E", "#FAFEFF", "#57656D", "#FAFEFF", "#151A1E"]);
         Rail(canvas, paint, 75, 59, 10, ["#AC7640", "#FFF0BA", "#FFF8D8", "#E6A755", "#70431E"]);
         Rail(canvas, paint, 91, 75, 8, ["#101317", "#CFD9DF", "#63747D", "#F3F7F8", "#141A1F"]);
-        paint.SetStyle(Android.Graphics.Paint.Style.Fill);
-        paint.Color = Android.Graphics.Color.Argb(45, 255, 255, 255);
+        paint.SetStyle(global::Android.Graphics.Paint.Style.Fill);
+        paint.Color = global::Android.Graphics.Color.Argb(45, 255, 255, 255);
         using var bevel = new Android.Graphics.Path();
         bevel.MoveTo(123, 127); bevel.CubicTo(280, 71, 545, 84, 828, 104);
         bevel.CubicTo(561, 83, 324, 87, 123, 142); bevel.Close();
         canvas.DrawPath(bevel, paint);
-        paint.Color = Android.Graphics.Color.White;
+        paint.Color = global::Android.Graphics.Color.White;
         // Five chrome slats on each side, 12 units apart and 10 tall, starting at y 300.
         foreach (var x in new[] { 10, 903 })
             for (var row = 0; row < 5; row++)
             {
                 using var band = new Android.Graphics.LinearGradient(
                     0, 300 + row * 12, 0, 312 + row * 12,
-                    [Android.Graphics.Color.White.ToArgb(),
-                     Android.Graphics.Color.Rgb(45, 58, 64).ToArgb(),
-                     Android.Graphics.Color.Rgb(191, 205, 213).ToArgb()],
-                    null, Android.Graphics.Shader.TileMode.Clamp);
+                    [global::Android.Graphics.Color.White.ToArgb(),
+                     global::Android.Graphics.Color.Rgb(45, 58, 64).ToArgb(),
+                     global::Android.Graphics.Color.Rgb(191, 205, 213).ToArgb()],
+                    null, global::Android.Graphics.Shader.TileMode.Clamp);
                 paint.SetShader(band);
                 canvas.DrawRoundRect(x, 300 + row * 12, x + 87, 310 + row * 12, 3, 3, paint);
                 paint.SetShader(null);
             }
         using var stand = new Android.Graphics.LinearGradient(0, 577, 0, 598,
-            [Android.Graphics.Color.Rgb(8, 10, 12).ToArgb(),
-             Android.Graphics.Color.Rgb(233, 239, 238).ToArgb(),
-             Android.Graphics.Color.Rgb(48, 57, 62).ToArgb()],
-            null, Android.Graphics.Shader.TileMode.Clamp);
+            [global::Android.Graphics.Color.Rgb(8, 10, 12).ToArgb(),
+             global::Android.Graphics.Color.Rgb(233, 239, 238).ToArgb(),
+             global::Android.Graphics.Color.Rgb(48, 57, 62).ToArgb()],
+            null, global::Android.Graphics.Shader.TileMode.Clamp);
         paint.SetShader(stand); canvas.DrawRoundRect(18, 577, 982, 598, 6, 6, paint);
         paint.SetShader(null);
         using var top = new Android.Graphics.Path();
@@ -91,16 +91,16 @@ sealed class JukeboxCabinetDrawable(Android.Graphics.Drawables.Drawable? interio
         top.LineTo(545, 50); top.LineTo(523, 50); top.LineTo(516, 69);
         top.LineTo(484, 69); top.LineTo(477, 50); top.LineTo(455, 50);
         top.Close();
-        paint.Color = Android.Graphics.Color.Rgb(13, 16, 17); canvas.DrawPath(top, paint);
-        paint.SetStyle(Android.Graphics.Paint.Style.Stroke); paint.StrokeWidth = 3;
-        paint.Color = Android.Graphics.Color.Rgb(222, 233, 235); canvas.DrawPath(top, paint);
-        paint.SetStyle(Android.Graphics.Paint.Style.Fill);
-        paint.Color = Android.Graphics.Color.Rgb(127, 17, 7); canvas.DrawCircle(500, 45, 19, paint);
-        paint.SetStyle(Android.Graphics.Paint.Style.Stroke); paint.StrokeWidth = 3;
-        paint.Color = Android.Graphics.Color.Rgb(238, 237, 214);
+        paint.Color = global::Android.Graphics.Color.Rgb(13, 16, 17); canvas.DrawPath(top, paint);
+        paint.SetStyle(global::Android.Graphics.Paint.Style.Stroke); paint.StrokeWidth = 3;
+        paint.Color = global::Android.Graphics.Color.Rgb(222, 233, 235); canvas.DrawPath(top, paint);
+        paint.SetStyle(global::Android.Graphics.Paint.Style.Fill);
+        paint.Color = global::Android.Graphics.Color.Rgb(127, 17, 7); canvas.DrawCircle(500, 45, 19, paint);
+        paint.SetStyle(global::Android.Graphics.Paint.Style.Stroke); paint.StrokeWidth = 3;
+        paint.Color = global::Android.Graphics.Color.Rgb(238, 237, 214);
         canvas.DrawCircle(500, 45, 20, paint);
-        paint.SetStyle(Android.Graphics.Paint.Style.Fill);
-        paint.Color = Android.Graphics.Color.Rgb(255, 219, 121);
+        paint.SetStyle(global::Android.Graphics.Paint.Style.Fill);
+        paint.Color = global::Android.Graphics.Color.Rgb(255, 219, 121);
         using var star = new Android.Graphics.Path();
         // Sixteen points alternate between radius 15 and 6 to make an eight-pointed star, starting
         // straight up.
@@ -120,7 +120,7 @@ sealed class JukeboxCabinetDrawable(Android.Graphics.Drawables.Drawable? interio
     /// Strokes an arch-topped outline inset from both sides; top sets the height of the arch apex,
     /// and a smaller inset gives a wider rail.
     /// </summary>
-    static void Rail(Android.Graphics.Canvas canvas, Android.Graphics.Paint paint,
+    static void Rail(global::Android.Graphics.Canvas canvas, global::Android.Graphics.Paint paint,
         float inset, float top, float width, string[] colors)
     {
         using var path = new Android.Graphics.Path();
@@ -129,17 +129,17 @@ sealed class JukeboxCabinetDrawable(Android.Graphics.Drawables.Drawable? interio
         path.CubicTo(790, top, 1000 - inset, top + 27, 1000 - inset, 175);
         path.LineTo(1000 - inset, 578);
         using var gradient = new Android.Graphics.LinearGradient(inset, 0,
-            1000 - inset, 0, colors.Select(c => Android.Graphics.Color.ParseColor(c).ToArgb()).ToArray(),
-            null, Android.Graphics.Shader.TileMode.Clamp);
-        paint.SetStyle(Android.Graphics.Paint.Style.Stroke); paint.StrokeWidth = width;
+            1000 - inset, 0, colors.Select(c => global::Android.Graphics.Color.ParseColor(c).ToArgb()).ToArray(),
+            null, global::Android.Graphics.Shader.TileMode.Clamp);
+        paint.SetStyle(global::Android.Graphics.Paint.Style.Stroke); paint.StrokeWidth = width;
         paint.SetShader(gradient); canvas.DrawPath(path, paint);
-        paint.SetShader(null); paint.SetStyle(Android.Graphics.Paint.Style.Fill);
+        paint.SetShader(null); paint.SetStyle(global::Android.Graphics.Paint.Style.Fill);
     }
 
     /// <summary>
     /// Alpha and colour filters are ignored; the cabinet always draws fully opaque shapes.
     /// </summary>
     public override void SetAlpha(int alpha) { }
-    public override void SetColorFilter(Android.Graphics.ColorFilter? filter) { }
-    public override int Opacity => (int)Android.Graphics.Format.Translucent;
+    public override void SetColorFilter(global::Android.Graphics.ColorFilter? filter) { }
+    public override int Opacity => (int)global::Android.Graphics.Format.Translucent;
 }

@@ -17,9 +17,7 @@ using Android.Views.InputMethods;
 using AndroidX.Media3.Common;
 using AndroidX.Media3.ExoPlayer;
 using AndroidX.Media3.UI;
-using EvvaDex.AndroidApp.Cdg;
 using EvvaDex.Android.Foundation;
-using EvvaDex.Application;
 using EvvaDex.Infrastructure;
 
 namespace EvvaDex.AndroidApp;

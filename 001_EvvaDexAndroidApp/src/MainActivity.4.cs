@@ -13,12 +13,10 @@ using Android.Views;
 using Android.Widget;
 using AndroidX.Media3.Common;
 using AndroidX.Media3.ExoPlayer;
-using AndroidX.Media3.Ui;
-using JukeOfflineCore;
+using AndroidX.Media3.UI;
 using EvvaDex.Android.Foundation;
 using EvvaDex.Core;
 using EvvaDex.Infrastructure;
-using EvvaDex.Jukebox;
 using System;
 using System.Buffers.Binary;
 using System.IO;
@@ -61,7 +59,7 @@ public sealed partial class MainActivity : Activity
             // while the same provider session, mode, Series section and series are still current;
             // otherwise it is dropped silently.
             if (this.destroyed || operation.IsCancellationRequested || this.provider != session ||
-                this.mode != LibraryMode.IptvStreamList || this.providerSection != "Series" ||
+                this.mode != LibraryMode.Iptv || this.providerSection != "Series" ||
                 this.openSeries != show)
             {
                 return;
@@ -169,7 +167,7 @@ public sealed partial class MainActivity : Activity
             this.channels = AndroidLibrary.FromPlaylist(playlist);
             this.RestoreIptvCompatibilityChoice();
             this.providerSection = "Live TV";
-            this.SelectMode(LibraryMode.IptvStreamList);
+            this.SelectMode(LibraryMode.Iptv);
             this.status.Text = $"{this.channels.Count} HTTPS entries loaded. Unsupported or insecure entries are omitted in this prototype.";
         }
         catch (OperationCanceledException)
@@ -238,11 +236,11 @@ public sealed partial class MainActivity : Activity
             if (this.player.IsPlaying) Window?.AddFlags(WindowManagerFlags.KeepScreenOn);
             else Window?.ClearFlags(WindowManagerFlags.KeepScreenOn);
             using var state = new Android.Media.Session.PlaybackState.Builder()
-                .SetActions(Android.Media.Session.PlaybackState.ActionPlay | Android.Media.Session.PlaybackState.ActionPause |
-                            Android.Media.Session.PlaybackState.ActionStop | Android.Media.Session.PlaybackState.ActionSkipToNext |
-                            Android.Media.Session.PlaybackState.ActionPlayPause | Android.Media.Session.PlaybackState.ActionSeekTo)
-                .SetState(this.player.IsPlaying ? Android.Media.Session.PlaybackStateCode.Playing :
-                    Android.Media.Session.PlaybackStateCode.Paused, Math.Max(0, this.player.CurrentPosition),
+                .SetActions(global::Android.Media.Session.PlaybackState.ActionPlay | global::Android.Media.Session.PlaybackState.ActionPause |
+                            global::Android.Media.Session.PlaybackState.ActionStop | global::Android.Media.Session.PlaybackState.ActionSkipToNext |
+                            global::Android.Media.Session.PlaybackState.ActionPlayPause | global::Android.Media.Session.PlaybackState.ActionSeekTo)
+                .SetState(this.player.IsPlaying ? global::Android.Media.Session.PlaybackStateCode.Playing :
+                    global::Android.Media.Session.PlaybackStateCode.Paused, Math.Max(0, this.player.CurrentPosition),
                     this.player.IsPlaying ? 1f : 0f).Build();
             this.mediaSession?.SetPlaybackState(state);
         }
@@ -332,7 +330,7 @@ public sealed partial class MainActivity : Activity
         // Back undoes one level at a time: fullscreen, then search text, then the folder being
         // browsed, then the open series, and only then asks to close.
         if (!string.IsNullOrWhiteSpace(this.search.Text)) { this.search.Text = ""; return; }
-        if (this.mode == LibraryMode.Local && (this.mediaFolder is not null || this.mediaAllFiles))
+        if (this.mode == LibraryMode.Media && (this.mediaFolder is not null || this.mediaAllFiles))
         {
             this.folderLoading?.Cancel();
             this.mediaFolder = this.mediaTree = null;
@@ -486,9 +484,9 @@ public sealed partial class MainActivity : Activity
         var focused = this.ThemeSurface(true, true, false);
         // A StateListDrawable uses the first state that matches, so focused comes before pressed
         // and selected, and the empty state set, which matches anything, must be last.
-        drawable.AddState([Android.Resource.Attribute.StateFocused], focused);
-        drawable.AddState([Android.Resource.Attribute.StatePressed], this.Panel(true));
-        drawable.AddState([Android.Resource.Attribute.StateSelected], this.Panel(true));
+        drawable.AddState([global::Android.Resource.Attribute.StateFocused], focused);
+        drawable.AddState([global::Android.Resource.Attribute.StatePressed], this.Panel(true));
+        drawable.AddState([global::Android.Resource.Attribute.StateSelected], this.Panel(true));
         drawable.AddState([], this.Panel());
         return drawable;
     }
@@ -510,12 +508,12 @@ public sealed partial class MainActivity : Activity
             b.SetPadding(0, 0, 0, 0);
             this.landingActions.AddView(b, new LinearLayout.LayoutParams(0, this.Dp(48), 1f));
         }
-        if (this.mode == LibraryMode.Local)
+        if (this.mode == LibraryMode.Media)
         {
             this.AddMediaTabs();
             return;
         }
-        if (this.mode == LibraryMode.Podcast)
+        if (this.mode == LibraryMode.Podcasts)
         {
             Add("Discover", this.ChoosePodcastDiscovery);
             Add("Search", () => this.SearchPodcasts());
@@ -549,7 +547,7 @@ public sealed partial class MainActivity : Activity
             this.mediaTab = "Folders";
             this.mediaAllFiles = false;
             this.mediaFolder = this.mediaTree = null;
-            this.SelectMode(LibraryMode.Local);
+            this.SelectMode(LibraryMode.Media);
             this.RenderLibrary();
             this.status.Text = "Folder added. Select its card to browse. Your original files remain unchanged.";
         }
@@ -594,12 +592,12 @@ public sealed partial class MainActivity : Activity
     private void FolderCard(string title, string subtitle, Action open)
     {
         var card = this.Column(); card.Focusable = card.Clickable = true;
-        card.Background = this.mode == LibraryMode.Local ?
+        card.Background = this.mode == LibraryMode.Media ?
             this.FlatMediaSurface(255) : this.Panel();
         card.SetPadding(Dp(18), Dp(10), Dp(18), Dp(10));
         card.ContentDescription = title + ". " + subtitle;
         var titleView = this.Label("▤  " + title, 18, Color.White);
-        titleView.SetSingleLine(); titleView.Ellipsize = Android.Text.TextUtils.TruncateAt.End;
+        titleView.SetSingleLine(); titleView.Ellipsize = global::Android.Text.TextUtils.TruncateAt.End;
         card.AddView(titleView, new LinearLayout.LayoutParams(-1, this.Dp(32)));
         card.AddView(this.Label(subtitle, 12, this.muted));
         card.Click += (_, _) => open();

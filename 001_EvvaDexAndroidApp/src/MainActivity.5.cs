@@ -68,7 +68,7 @@ public sealed partial class MainActivity : Activity
             // newer folder request replaced this one, or the user has left local mode while the
             // read was running.
             if (destroyed || operation.IsCancellationRequested
-                || folderLoading != operation || mode != LibraryMode.Local) return;
+                || folderLoading != operation || mode != LibraryMode.Media) return;
             mediaFolder = directory;
             mediaTree = tree;
             mediaAllFiles = false;

@@ -18,7 +18,6 @@ using AndroidX.Media3.Common;
 using AndroidX.Media3.ExoPlayer;
 using Java.Util;
 using EvvaDex.Android.Foundation;
-using PlayerListenerBase = AndroidX.Media3.Common.Player.Listener;
 using PlayerView = AndroidX.Media3.UI.PlayerView;
 
 namespace EvvaDex.AndroidApp;

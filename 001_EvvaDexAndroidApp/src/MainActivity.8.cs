@@ -12,9 +12,7 @@ using Android.Views.InputMethods;
 using Android.Webkit;
 using Android.Widget;
 using EvvaDex.Android.Foundation;
-using EvvaDex.Catalogue;
 using EvvaDex.Core;
-using EvvaDex.Integrations;
 using System.Text.Json;
 using AAlertDialog = Android.App.AlertDialog;
 using AColor = Android.Graphics.Color;
@@ -56,7 +54,7 @@ public sealed partial class MainActivity : Activity
             }).SetNegativeButton("Close", (_, _) => { }).Show();
     }
     static AColor MediaInk => AColor.Rgb(13, 13, 22);
-    bool IsModernLibrary => mode is LibraryMode.IPTV or LibraryMode.Radio or LibraryMode.Podcasts;
+    bool IsModernLibrary => mode is LibraryMode.Media or LibraryMode.Radio or LibraryMode.Podcasts;
     Drawable FlatMediaSurface(int alpha = 255)
     {
         var surface = new GradientDrawable();
@@ -81,7 +79,7 @@ public sealed partial class MainActivity : Activity
         if (mediaPaging is null) { return; }
         var modern = IsModernLibrary;
         mediaPaging.Visibility = modern ? ViewStates.Gone : ViewStates.Visible;
-        // The next button and mini cover only appear for radio, podcasts and IPTV in the compact
+        // The next button and mini cover only appear for media, radio and podcasts in the compact
         // phone player.
         mediaNext!.Visibility = modern && PhoneCompactPlayer ? ViewStates.Visible : ViewStates.Gone;
         mediaMiniCover!.Visibility = modern && PhoneCompactPlayer ? ViewStates.Visible : ViewStates.Gone;
@@ -99,7 +97,7 @@ public sealed partial class MainActivity : Activity
             // Relies on the header children built in BuildPhoneLayout: 0 is the logo, 1 the title,
             // 2 the menu button.
             var title = (TextView)phoneHeader!.GetChildAt(1)!;
-            title.Text = mode == LibraryMode.IPTV ? "Media Player" : mode.ToString();
+            title.Text = mode == LibraryMode.Media ? "Media Player" : mode.ToString();
             title.TextSize = 20f; title.Background = null;
             phoneHeader!.GetChildAt(0)!.Clickable = true;
             phoneHeader!.GetChildAt(2)!.ContentDescription = "Settings and library options";

@@ -48,7 +48,7 @@ public sealed partial class MainActivity : Activity
     EditText search;
     Button appearanceButton;
     const int PickMedia = 100;
-    LibraryMode mode = LibraryMode.Folder;
+    LibraryMode mode = LibraryMode.Media;
     LibraryItem current;
     AndroidProvider provider;
     IptvProviderLibrary providerLibrary;
