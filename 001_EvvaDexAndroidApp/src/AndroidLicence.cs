@@ -36,7 +36,7 @@ internal sealed class AndroidLicenceRuntime
     readonly LicenceActivation activation;
     readonly HttpLicenceIssuer issuer = new();
     readonly AndroidLicenceAccess access = new();
-    public LicenceSessionResult State { get; private set; } = new(LicenceSessionStatus.Missing, null, null);
+    public LicenceSessionResult State { get; private set; } = new(LicenceSessionStatus.NotActivated, null, null);
     AndroidLicenceRuntime(Context context)
     {
         using Stream? stream = typeof(AndroidLicenceRuntime).Assembly.GetManifestResourceStream("EvvaDex.LicencePublicKey.pem") ?? throw new InvalidOperationException("Licence verification key missing.");

@@ -95,10 +95,10 @@ public sealed class LicenceActivity : Activity
             var replyNotice = result.RequestStatus switch
             {
                 ActivationReplyStatus.Rejected => "Check the code from your licence email.",
-                ActivationReplyStatus.RequestUnavailable => "That licence could not be accepted. Check the code or contact support.",
-                ActivationReplyStatus.ActiveElsewhere => "This licence is already assigned or needs attention. Deactivate the old device first, or use your additional-device licence.",
-                ActivationReplyStatus.ServiceBusy => "The licensing service is temporarily unavailable. Please try again later.",
-                ActivationReplyStatus.InvalidReply => "The reply could not be verified. No new access has been granted.",
+                ActivationReplyStatus.InvalidInput => "That licence could not be accepted. Check the code or contact support.",
+                ActivationReplyStatus.Conflict => "This licence is already assigned or needs attention. Deactivate the old device first, or use your additional-device licence.",
+                ActivationReplyStatus.Unavailable => "The licensing service is temporarily unavailable. Please try again later.",
+                ActivationReplyStatus.InvalidResponse => "The reply could not be verified. No new access has been granted.",
                 _ => null,
             };
             // Present has already written the state message, so the reply notice is prepended
@@ -123,14 +123,14 @@ public sealed class LicenceActivity : Activity
         var state = runtime!.State;
         message!.Text = state.Status switch
         {
-            LicenceSessionStatus.TrialAvailable => "Start your five-day trial or activate an emailed purchase/gift code.",
-            LicenceSessionStatus.TrialActive => "Trial active until " + state.TrialEndsAt?.ToLocalTime().ToString("dd MMM yyyy HH:mm") + ". All modules are included.",
-            LicenceSessionStatus.Activated => $"This device is activated. Paid access works offline.\n{state.TransfersUsed.GetValueOrDefault()} of 4 transfers used.",
+            LicenceSessionStatus.NotActivated => "Start your five-day trial or activate an emailed purchase/gift code.",
+            LicenceSessionStatus.Trial => "Trial active until " + state.ExpiresAt?.ToLocalTime().ToString("dd MMM yyyy HH:mm") + ". All modules are included.",
+            LicenceSessionStatus.Licensed => $"This device is activated. Paid access works offline.\n{state.Transfers.GetValueOrDefault()} of 4 transfers used.",
             LicenceSessionStatus.Expired => "Your trial has finished. Activate a purchase to continue; your media and settings are safe.",
-            LicenceSessionStatus.TransferConfirmationRequired => "Transfer awaiting confirmation. This device remains locked. Re-enter the same code and retry deactivation.",
-            LicenceSessionStatus.TransferComplete => "This device is deactivated. You may activate your code on the other device.",
-            LicenceSessionStatus.ClockProblem => "Check the device’s date and time, then Check again.",
-            LicenceSessionStatus.ChangeInProgress => "Another licence operation is in progress. Check again.",
+            LicenceSessionStatus.DeactivationPending => "Transfer awaiting confirmation. This device remains locked. Re-enter the same code and retry deactivation.",
+            LicenceSessionStatus.Deactivated => "This device is deactivated. You may activate your code on the other device.",
+            LicenceSessionStatus.ClockChanged => "Check the device’s date and time, then Check again.",
+            LicenceSessionStatus.Busy => "Another licence operation is in progress. Check again.",
             _ => "The saved licence could not be verified or saved. Check again or contact support@mediaplayer.example. Do not clear app data.",
         };
     }
@@ -143,13 +143,13 @@ public sealed class LicenceActivity : Activity
         // leaves activate and transfer disabled.
         var ready = !busy && runtime is not null; var hasCode = ActivationCode.Normalize(code!.Text) != null;
         code.Enabled = consent!.Enabled = ready;
-        trial!.Enabled = ready && consent.Checked && state?.Status == LicenceSessionStatus.TrialAvailable;
-        activate!.Enabled = ready && consent.Checked && hasCode && state?.Status is LicenceSessionStatus.TrialAvailable or LicenceSessionStatus.TrialActive or LicenceSessionStatus.Expired or LicenceSessionStatus.TransferComplete;
+        trial!.Enabled = ready && consent.Checked && state?.Status == LicenceSessionStatus.NotActivated;
+        activate!.Enabled = ready && consent.Checked && hasCode && state?.Status is LicenceSessionStatus.NotActivated or LicenceSessionStatus.Trial or LicenceSessionStatus.Expired or LicenceSessionStatus.Deactivated;
         proceed!.Enabled = ready && state?.CanUseApplication == true; refresh!.Enabled = ready;
         // Transfer is offered to retry a pending one, or from an activated device with 0 to 3 of
         // the 4 transfers used; an unknown count disables it.
-        transfer!.Enabled = ready && consent.Checked && hasCode && (state?.Status == LicenceSessionStatus.TransferConfirmationRequired || state?.Status == LicenceSessionStatus.Activated && state.TransfersUsed is >= 0 and < 4);
-        transfer.Text = state?.Status == LicenceSessionStatus.TransferConfirmationRequired ? "Retry deactivation" : "Deactivate / transfer this device";
+        transfer!.Enabled = ready && consent.Checked && hasCode && (state?.Status == LicenceSessionStatus.DeactivationPending || state?.Status == LicenceSessionStatus.Licensed && state.Transfers is >= 0 and < 4);
+        transfer.Text = state?.Status == LicenceSessionStatus.DeactivationPending ? "Retry deactivation" : "Deactivate / transfer this device";
         // Disabled controls also lose focus so D-pad navigation on TV skips them.
         foreach (var control in navigation) { control.Focusable = control.Enabled; control.Alpha = control.Enabled ? 1 : .4f; }
     }

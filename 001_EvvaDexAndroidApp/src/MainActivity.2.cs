@@ -29,7 +29,7 @@ public sealed partial class MainActivity : Activity
         base.OnCreate(state);
         // When the licence check fails, nothing below runs: no layout, player or media session is
         // created, and only the licence screen opens.
-        if (!AndroidLicenceRuntime.Allowed) { OpenLicence(reopen: false); return; }
+        if (!AndroidLicenceRuntime.Allowed) { OpenLicence(manage: false); return; }
         LoadAppearance();
         Window?.SetSoftInputMode(SoftInput.AdjustResize);
         root = Column();
@@ -56,7 +56,7 @@ public sealed partial class MainActivity : Activity
             LeftMargin = Dp(10)
         });
         if (AndroidLicenceRuntime.Required)
-            header.AddView(Button("Licence", () => OpenLicence(reopen: true)), new LinearLayout.LayoutParams(Dp(PickMedia), Dp(44)));
+            header.AddView(Button("Licence", () => OpenLicence(manage: true)), new LinearLayout.LayoutParams(Dp(PickMedia), Dp(44)));
         root.AddView(header);
 
         navigation = Row();
