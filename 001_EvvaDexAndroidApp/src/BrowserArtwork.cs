@@ -41,7 +41,7 @@ sealed class BrowserArtwork : IDisposable
             var bitmap = await Task.Run(() =>
             {
                 token.ThrowIfCancellationRequested();
-                using var retriever = new Android.Media.MediaMetadataRetriever();
+                using var retriever = new global::Android.Media.MediaMetadataRetriever();
                 retriever.SetDataSource(context, global::Android.Net.Uri.Parse(location));
                 // Videos on API 27 and later get a scaled frame from time zero; audio, and older
                 // systems, fall back to the embedded picture.
@@ -53,7 +53,7 @@ sealed class BrowserArtwork : IDisposable
                 var embedded = retriever.GetEmbeddedPicture();
                 // Embedded pictures over 4 MiB are skipped before any decoding.
                 if (embedded is null || embedded.Length > 4 * 1024 * 1024) return null;
-                using var bounds = new Android.Graphics.BitmapFactory.Options { InJustDecodeBounds = true };
+                using var bounds = new global::Android.Graphics.BitmapFactory.Options { InJustDecodeBounds = true };
                 global::Android.Graphics.BitmapFactory.DecodeByteArray(embedded, 0, embedded.Length, bounds);
                 // Decoding bounds only first rejects corrupt headers and images wider or taller
                 // than 16384 before pixels are allocated.
@@ -64,7 +64,7 @@ sealed class BrowserArtwork : IDisposable
                 // sample 8 and decodes to about 240x135.
                 while (bounds.OutWidth / sample > 256 || bounds.OutHeight / sample > 256)
                     sample *= 2;
-                using var sampled = new Android.Graphics.BitmapFactory.Options { InSampleSize = sample };
+                using var sampled = new global::Android.Graphics.BitmapFactory.Options { InSampleSize = sample };
                 return global::Android.Graphics.BitmapFactory.DecodeByteArray(
                     embedded, 0, embedded.Length, sampled);
             }, token);
@@ -139,14 +139,14 @@ sealed class BrowserArtwork : IDisposable
             var bytes = data.ToArray();
             var bitmap = await Task.Run(() =>
             {
-                using var bounds = new Android.Graphics.BitmapFactory.Options { InJustDecodeBounds = true };
+                using var bounds = new global::Android.Graphics.BitmapFactory.Options { InJustDecodeBounds = true };
                 global::Android.Graphics.BitmapFactory.DecodeByteArray(bytes, 0, bytes.Length, bounds);
                 if (bounds.OutWidth <= 0 || bounds.OutHeight <= 0 ||
                     bounds.OutWidth > 16384 || bounds.OutHeight > 16384) return null;
                 var sample = 1;
                 while (bounds.OutWidth / sample > 256 || bounds.OutHeight / sample > 256)
                     sample *= 2;
-                using var options = new Android.Graphics.BitmapFactory.Options { InSampleSize = sample };
+                using var options = new global::Android.Graphics.BitmapFactory.Options { InSampleSize = sample };
                 return global::Android.Graphics.BitmapFactory.DecodeByteArray(
                     bytes, 0, bytes.Length, options);
             }, token);

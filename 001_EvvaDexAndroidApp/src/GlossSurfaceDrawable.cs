@@ -16,10 +16,10 @@ sealed class GlossSurfaceDrawable(global::Android.Graphics.Color left, global::A
     public override void Draw(global::Android.Graphics.Canvas canvas)
     {
         if (Bounds.Width() <= 0 || Bounds.Height() <= 0) return;
-        using var paint = new Android.Graphics.Paint(
+        using var paint = new global::Android.Graphics.Paint(
             global::Android.Graphics.PaintFlags.AntiAlias | global::Android.Graphics.PaintFlags.Dither);
         var inset = backdrop ? 0 : 2 * density;
-        using var area = new Android.Graphics.RectF(Bounds.Left + inset, Bounds.Top + inset,
+        using var area = new global::Android.Graphics.RectF(Bounds.Left + inset, Bounds.Top + inset,
             Bounds.Right - inset, Bounds.Bottom - inset);
         var radius = backdrop ? 0 : 5 * density;
         // Selected faces are brightened by 10 percent and plain ones dimmed to 82 percent; a
@@ -27,13 +27,13 @@ sealed class GlossSurfaceDrawable(global::Android.Graphics.Color left, global::A
         var strength = backdrop ? 1 : selected ? 1.1f : .82f;
         global::Android.Graphics.Color Tone(global::Android.Graphics.Color color) => global::Android.Graphics.Color.Argb(
             opacity, (int)(color.R * strength), (int)(color.G * strength), (int)(color.B * strength));
-        using var lower = new Android.Graphics.LinearGradient(area.Left, area.Top, area.Right, area.Bottom,
+        using var lower = new global::Android.Graphics.LinearGradient(area.Left, area.Top, area.Right, area.Bottom,
             Tone(left), Tone(right), global::Android.Graphics.Shader.TileMode.Clamp);
         paint.SetShader(lower);
         canvas.DrawRoundRect(area, radius, radius, paint);
         paint.SetShader(null);
         if (backdrop) return;
-        using var shade = new Android.Graphics.LinearGradient(0, area.Top, 0, area.Bottom,
+        using var shade = new global::Android.Graphics.LinearGradient(0, area.Top, 0, area.Bottom,
             [global::Android.Graphics.Color.Argb(38 * opacity / 255, 255, 255, 255).ToArgb(),
              global::Android.Graphics.Color.Argb(7 * opacity / 255, 255, 255, 255).ToArgb(),
              global::Android.Graphics.Color.Transparent.ToArgb(),
@@ -58,7 +58,7 @@ sealed class GlossSurfaceDrawable(global::Android.Graphics.Color left, global::A
                 accent.R, accent.G, accent.B);
         paint.StrokeWidth = (focused ? 2 : selected ? 1.5f : .7f) * density;
         canvas.DrawRoundRect(area, radius, radius, paint);
-        using var edge = new Android.Graphics.LinearGradient(area.Left, 0, area.Right, 0,
+        using var edge = new global::Android.Graphics.LinearGradient(area.Left, 0, area.Right, 0,
             [global::Android.Graphics.Color.Transparent.ToArgb(),
              global::Android.Graphics.Color.Argb((selected ? 185 : 110) * opacity / 255, 255, 255, 255).ToArgb(),
              global::Android.Graphics.Color.Transparent.ToArgb()],

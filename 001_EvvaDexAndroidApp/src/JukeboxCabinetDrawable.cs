@@ -18,13 +18,13 @@ sealed class JukeboxCabinetDrawable(global::Android.Graphics.Drawables.Drawable?
         // From here on all coordinates are in the 1000 by 600 space; non-uniform bounds stretch
         // the shape.
         canvas.Scale(Bounds.Width() / 1000f, Bounds.Height() / 600f);
-        using var paint = new Android.Graphics.Paint(Android.Graphics.PaintFlags.AntiAlias);
-        using var cabinet = new Android.Graphics.Path();
+        using var paint = new global::Android.Graphics.Paint(global::Android.Graphics.PaintFlags.AntiAlias);
+        using var cabinet = new global::Android.Graphics.Path();
         cabinet.MoveTo(18, 585); cabinet.LineTo(18, 160);
         cabinet.CubicTo(18, 35, 150, 12, 500, 12);
         cabinet.CubicTo(850, 12, 982, 35, 982, 160);
         cabinet.LineTo(982, 585); cabinet.Close();
-        using var body = new Android.Graphics.LinearGradient(0, 0, 1000, 600,
+        using var body = new global::Android.Graphics.LinearGradient(0, 0, 1000, 600,
             [global::Android.Graphics.Color.Rgb(61, 8, 14).ToArgb(),
              global::Android.Graphics.Color.Rgb(14, 8, 10).ToArgb(),
              global::Android.Graphics.Color.Rgb(53, 10, 16).ToArgb()],
@@ -59,7 +59,7 @@ sealed class JukeboxCabinetDrawable(global::Android.Graphics.Drawables.Drawable?
         Rail(canvas, paint, 91, 75, 8, ["#101317", "#CFD9DF", "#63747D", "#F3F7F8", "#141A1F"]);
         paint.SetStyle(global::Android.Graphics.Paint.Style.Fill);
         paint.Color = global::Android.Graphics.Color.Argb(45, 255, 255, 255);
-        using var bevel = new Android.Graphics.Path();
+        using var bevel = new global::Android.Graphics.Path();
         bevel.MoveTo(123, 127); bevel.CubicTo(280, 71, 545, 84, 828, 104);
         bevel.CubicTo(561, 83, 324, 87, 123, 142); bevel.Close();
         canvas.DrawPath(bevel, paint);
@@ -68,7 +68,7 @@ sealed class JukeboxCabinetDrawable(global::Android.Graphics.Drawables.Drawable?
         foreach (var x in new[] { 10, 903 })
             for (var row = 0; row < 5; row++)
             {
-                using var band = new Android.Graphics.LinearGradient(
+                using var band = new global::Android.Graphics.LinearGradient(
                     0, 300 + row * 12, 0, 312 + row * 12,
                     [global::Android.Graphics.Color.White.ToArgb(),
                      global::Android.Graphics.Color.Rgb(45, 58, 64).ToArgb(),
@@ -78,14 +78,14 @@ sealed class JukeboxCabinetDrawable(global::Android.Graphics.Drawables.Drawable?
                 canvas.DrawRoundRect(x, 300 + row * 12, x + 87, 310 + row * 12, 3, 3, paint);
                 paint.SetShader(null);
             }
-        using var stand = new Android.Graphics.LinearGradient(0, 577, 0, 598,
+        using var stand = new global::Android.Graphics.LinearGradient(0, 577, 0, 598,
             [global::Android.Graphics.Color.Rgb(8, 10, 12).ToArgb(),
              global::Android.Graphics.Color.Rgb(233, 239, 238).ToArgb(),
              global::Android.Graphics.Color.Rgb(48, 57, 62).ToArgb()],
             null, global::Android.Graphics.Shader.TileMode.Clamp);
         paint.SetShader(stand); canvas.DrawRoundRect(18, 577, 982, 598, 6, 6, paint);
         paint.SetShader(null);
-        using var top = new Android.Graphics.Path();
+        using var top = new global::Android.Graphics.Path();
         top.MoveTo(444, 31); top.LineTo(471, 31); top.LineTo(481, 40);
         top.LineTo(519, 40); top.LineTo(529, 31); top.LineTo(556, 31);
         top.LineTo(545, 50); top.LineTo(523, 50); top.LineTo(516, 69);
@@ -101,7 +101,7 @@ sealed class JukeboxCabinetDrawable(global::Android.Graphics.Drawables.Drawable?
         canvas.DrawCircle(500, 45, 20, paint);
         paint.SetStyle(global::Android.Graphics.Paint.Style.Fill);
         paint.Color = global::Android.Graphics.Color.Rgb(255, 219, 121);
-        using var star = new Android.Graphics.Path();
+        using var star = new global::Android.Graphics.Path();
         // Sixteen points alternate between radius 15 and 6 to make an eight-pointed star, starting
         // straight up.
         for (var point = 0; point < 16; point++)
@@ -123,12 +123,12 @@ sealed class JukeboxCabinetDrawable(global::Android.Graphics.Drawables.Drawable?
     static void Rail(global::Android.Graphics.Canvas canvas, global::Android.Graphics.Paint paint,
         float inset, float top, float width, string[] colors)
     {
-        using var path = new Android.Graphics.Path();
+        using var path = new global::Android.Graphics.Path();
         path.MoveTo(inset, 578); path.LineTo(inset, 175);
         path.CubicTo(inset, top + 27, 210, top, 500, top);
         path.CubicTo(790, top, 1000 - inset, top + 27, 1000 - inset, 175);
         path.LineTo(1000 - inset, 578);
-        using var gradient = new Android.Graphics.LinearGradient(inset, 0,
+        using var gradient = new global::Android.Graphics.LinearGradient(inset, 0,
             1000 - inset, 0, colors.Select(c => global::Android.Graphics.Color.ParseColor(c).ToArgb()).ToArray(),
             null, global::Android.Graphics.Shader.TileMode.Clamp);
         paint.SetStyle(global::Android.Graphics.Paint.Style.Stroke); paint.StrokeWidth = width;

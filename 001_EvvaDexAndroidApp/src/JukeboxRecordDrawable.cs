@@ -17,8 +17,8 @@ sealed class JukeboxRecordDrawable : global::Android.Graphics.Drawables.Drawable
         // about 240.6.
         var radius = Math.Min(Bounds.Width(), Bounds.Height()) * .47f;
         if (radius <= 0) return;
-        using var paint = new Android.Graphics.Paint(Android.Graphics.PaintFlags.AntiAlias);
-        using var vinyl = new Android.Graphics.LinearGradient(
+        using var paint = new global::Android.Graphics.Paint(global::Android.Graphics.PaintFlags.AntiAlias);
+        using var vinyl = new global::Android.Graphics.LinearGradient(
             cx - radius, cy - radius, cx + radius, cy + radius,
             [global::Android.Graphics.Color.Rgb(5, 7, 9).ToArgb(),
              global::Android.Graphics.Color.Rgb(63, 72, 79).ToArgb(),

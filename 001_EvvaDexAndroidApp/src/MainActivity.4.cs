@@ -235,7 +235,7 @@ public sealed partial class MainActivity : Activity
             if (this.player.IsPlaying) this.wasPlaying = true;
             if (this.player.IsPlaying) Window?.AddFlags(WindowManagerFlags.KeepScreenOn);
             else Window?.ClearFlags(WindowManagerFlags.KeepScreenOn);
-            using var state = new Android.Media.Session.PlaybackState.Builder()
+            using var state = new global::Android.Media.Session.PlaybackState.Builder()
                 .SetActions(global::Android.Media.Session.PlaybackState.ActionPlay | global::Android.Media.Session.PlaybackState.ActionPause |
                             global::Android.Media.Session.PlaybackState.ActionStop | global::Android.Media.Session.PlaybackState.ActionSkipToNext |
                             global::Android.Media.Session.PlaybackState.ActionPlayPause | global::Android.Media.Session.PlaybackState.ActionSeekTo)
