@@ -111,7 +111,7 @@ public sealed partial class MainActivity : Activity
             // long press passes true to SelectItem instead of false.
             tile.LongClick += delegate(object? _, View.LongClickEventArgs e) { e.Handled = true; if (album is not null) OpenJukeboxAlbum(album); else SelectItem(song, true); };
             row!.AddView(tile, new LinearLayout.LayoutParams(0, -1, 1) { RightMargin = Dp(6), BottomMargin = Dp(8) });
-            artwork.LoadLocal(this, disc, song.Location, decorative: true);
+            artwork.LoadLocal(this, disc, song.Location, audio: true);
         }
         // This pads the last row with empty weighted views so its tiles keep the same width as
         // full rows. For example, 7 items in 4 columns give 7 % 4 = 3, so one filler is added.
@@ -184,7 +184,7 @@ public sealed partial class MainActivity : Activity
         jukeboxArtist.Text = current?.IsAudio == true ? current.Music?.Artist ?? "Your music" : "Your music. Your selections.";
         if (mode == LibraryMode.Jukebox && current?.IsAudio == true)
         {
-            jukeboxArtwork.LoadLocal(this, jukeboxCover, current.Location, decorative: true);
+            jukeboxArtwork.LoadLocal(this, jukeboxCover, current.Location, audio: true);
         }
         UpdateJukeboxQueue();
     }
