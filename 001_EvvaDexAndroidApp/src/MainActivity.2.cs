@@ -94,7 +94,7 @@ public sealed partial class MainActivity : Activity
         providerControls.AddView(sectionRow);
         var providerActions = Row();
         providerActions.AddView(Button("Refresh", () => RefreshIptv()), new LinearLayout.LayoutParams(0, Dp(44), 1));
-        providerActions.AddView(Button("Now / Next", () => ShowIptvGuide()), new LinearLayout.LayoutParams(0, Dp(44), 1));
+        providerActions.AddView(Button("Now / Next", () => ShowIptvProgrammeGuideAsync()), new LinearLayout.LayoutParams(0, Dp(44), 1));
         providerActions.AddView(Button("Cancel", () => { CancelProviderReconnect(); CancelIptvBrowse(); }), new LinearLayout.LayoutParams(0, Dp(44), 1));
         providerControls.AddView(providerActions);
         BuildIptvCompatibility();

@@ -358,7 +358,7 @@ public sealed partial class MainActivity : Activity
                 {
                     case 0: OpenProviderLogin(); break;
                     case 1: _ = RefreshIptv(); break;
-                    case 2: _ = ShowIptvGuide(); break;
+                    case 2: _ = ShowIptvProgrammeGuideAsync(); break;
                     case 3: iptvCompatibilityButton.PerformClick(); break;
                     case 4: OpenAddress(); break;
                     case 5: ShowQueue(); break;

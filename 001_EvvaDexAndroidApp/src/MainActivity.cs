@@ -99,7 +99,7 @@ public sealed partial class MainActivity : Activity
     LinearLayout radioControls;
     CancellationTokenSource radioLoading;
     CancellationTokenSource podcastLoading;
-    AndroidPodcastDownloads podcastDownloads = new();
+    AndroidPodcastDownloads podcastDownloads;
     CancellationTokenSource podcastDownloading;
     bool showingPodcastDownloads;
     string playingPodcastId;
