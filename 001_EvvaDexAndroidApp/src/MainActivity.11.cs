@@ -235,8 +235,8 @@ public sealed partial class MainActivity : Activity
     }
 
     /// <summary>
-    /// Entering Movies or Series hides the player pane, whose status line the VOD bar then shows;
-    /// leaving brings the normal panes back. Titles play full screen.
+    /// Entering Movies or Series swaps the category button for the VOD bar, which also shows the
+    /// status line of the hidden player pane; leaving brings the normal panes back.
     /// </summary>
     void ApplyVodLayout()
     {
@@ -245,7 +245,7 @@ public sealed partial class MainActivity : Activity
         vodLayoutApplied = vod;
         vodEpisodeBar.Visibility = vodStatus.Visibility = vod ? ViewStates.Visible : ViewStates.Gone;
         categories.Visibility = vod ? ViewStates.Gone : ViewStates.Visible;
-        workspace.GetChildAt(1)!.Visibility = vod ? ViewStates.Gone : ViewStates.Visible;
+        // ApplySize widens the library pane, and the phone layout hides the player pane, for VOD.
         ApplySize();
     }
 
