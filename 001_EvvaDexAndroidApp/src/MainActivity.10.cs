@@ -111,7 +111,9 @@ public sealed partial class MainActivity : Activity
         if (!phone)
         {
             SetLandscapeScroll(false);
-            libraryPane.Visibility = iptvDeck.Visibility = ViewStates.Visible;
+            libraryPane.Visibility = ViewStates.Visible;
+            // The movie and series browser keeps the library full width, without the player.
+            iptvDeck.Visibility = IsVodBrowser ? ViewStates.Gone : ViewStates.Visible;
             return;
         }
 
@@ -121,7 +123,7 @@ public sealed partial class MainActivity : Activity
         // An expanded player takes the whole workspace; the library returns when it collapses.
         libraryPane.Visibility = phonePlayerExpanded ? ViewStates.Gone : ViewStates.Visible;
         libraryPane.LayoutParameters = new LinearLayout.LayoutParams(-1, scroll ? -2 : 0, scroll ? 0 : 1);
-        iptvDeck.Visibility = keyboard ? ViewStates.Gone : ViewStates.Visible;
+        iptvDeck.Visibility = keyboard || IsVodBrowser ? ViewStates.Gone : ViewStates.Visible;
         iptvDeck.LayoutParameters = phonePlayerExpanded ? new LinearLayout.LayoutParams(-1, 0, 1) : new LinearLayout.LayoutParams(-1, -2) { TopMargin = Dp(8) };
     }
 
@@ -180,7 +182,6 @@ public sealed partial class MainActivity : Activity
             root.RemoveView(phoneLandscapeScroll);
             root.AddView(workspace, index, new LinearLayout.LayoutParams(-1, 0, 1));
             phoneResults.LayoutParameters = phoneResultsLayout;
-            phoneResultsLayout = null;
         }
         if (scroll) phoneResults.LayoutParameters = new LinearLayout.LayoutParams(-1, Dp(Math.Max(200, Resources!.Configuration!.ScreenHeightDp - 120)));
     }
