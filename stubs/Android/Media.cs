@@ -76,6 +76,7 @@ namespace AndroidX.Media3.Common
     public static class C
     {
         public const int ResultEndOfInput = -1, UsageMedia = 1, AudioContentTypeMusic = 2, WakeModeNetwork = 2;
+        public const long TimeUnset = long.MinValue + 1;
     }
 
     public sealed class MediaItem : Java.Lang.Object
@@ -100,6 +101,8 @@ namespace AndroidX.Media3.Common
 
     public class PlaybackException(string? message) : Java.Lang.Exception(message) { }
 
+    public sealed class PlaybackParameters(float speed) : Java.Lang.Object { public float Speed { get; } = speed; }
+
     public interface IPlayer : IDisposable
     {
         const int StateIdle = 1, StateBuffering = 2, StateReady = 3, StateEnded = 4;
@@ -108,6 +111,8 @@ namespace AndroidX.Media3.Common
         int PlaybackState { get; }
         PlaybackException? PlayerError { get; }
         long CurrentPosition { get; }
+        long Duration { get; }
+        PlaybackParameters PlaybackParameters { get; }
         float Volume { get; set; }
         MediaItem? CurrentMediaItem { get; }
         void Play();
@@ -129,6 +134,8 @@ namespace AndroidX.Media3.Common
         public virtual int PlaybackState => WrappedPlayer.PlaybackState;
         public virtual PlaybackException? PlayerError => WrappedPlayer.PlayerError;
         public virtual long CurrentPosition => WrappedPlayer.CurrentPosition;
+        public virtual long Duration => WrappedPlayer.Duration;
+        public virtual PlaybackParameters PlaybackParameters => WrappedPlayer.PlaybackParameters;
         public virtual float Volume { get => WrappedPlayer.Volume; set => WrappedPlayer.Volume = value; }
         public virtual MediaItem? CurrentMediaItem => WrappedPlayer.CurrentMediaItem;
         public virtual void Play() => WrappedPlayer.Play();
@@ -219,7 +226,9 @@ namespace AndroidX.Media3.ExoPlayer
         public PlaybackException? PlayerError => null;
         public long CurrentPosition { get; private set; }
         public float Volume { get; set; } = 1;
-        public float Speed { get; private set; } = 1;
+        /// <summary>Nothing is decoded, so the length of the media is never known.</summary>
+        public long Duration => C.TimeUnset;
+        public PlaybackParameters PlaybackParameters { get; private set; } = new(1);
         public MediaItem? CurrentMediaItem { get; private set; }
         public int WakeMode { get; private set; }
         public AudioAttributes? Attributes { get; private set; }
@@ -231,7 +240,7 @@ namespace AndroidX.Media3.ExoPlayer
         public void SetMediaItem(MediaItem? mediaItem) { CurrentMediaItem = mediaItem; CurrentPosition = 0; if (PlaybackState != IPlayer.StateIdle) PlaybackState = mediaItem is null ? IPlayer.StateEnded : IPlayer.StateReady; }
         public void SetMediaSource(IMediaSource? mediaSource) => SetMediaItem(mediaSource?.MediaItem);
         public void ClearMediaItems() => SetMediaItem(null);
-        public void SetPlaybackSpeed(float speed) => Speed = speed;
+        public void SetPlaybackSpeed(float speed) => PlaybackParameters = new(speed);
         public void SetWakeMode(int wakeMode) => WakeMode = wakeMode;
         public void SetAudioAttributes(AudioAttributes? audioAttributes, bool handleAudioFocus) => Attributes = audioAttributes;
         public void Release() { PlayWhenReady = false; PlaybackState = IPlayer.StateIdle; CurrentMediaItem = null; }

@@ -172,6 +172,11 @@ namespace Android.Views
     public sealed class WindowInsets : Java.Lang.Object
     {
         public bool IsVisible(int typeMask) => false;
+        public Insets GetInsets(int typeMask) => Insets.None;
+        public int SystemWindowInsetLeft => 0;
+        public int SystemWindowInsetTop => 0;
+        public int SystemWindowInsetRight => 0;
+        public int SystemWindowInsetBottom => 0;
         public static class Type
         {
             public static int SystemBars() => 7;
