@@ -20,7 +20,10 @@ public enum LicenceSessionStatus
 public sealed record LicenceSessionResult(
     LicenceSessionStatus Status,
     DateTimeOffset? ExpiresAt = null,
-    int? Transfers = null);
+    int? Transfers = null)
+{
+    public bool CanUseApplication => Status is LicenceSessionStatus.Trial or LicenceSessionStatus.Licensed;
+}
 
 public sealed record DeactivationPreparation(
     LicenceSessionResult Licence,

@@ -1,24 +1,27 @@
 using System.Buffers;
 using System.Security.Cryptography;
 using System.Buffers.Binary;
+using System.Diagnostics.CodeAnalysis;
 
 namespace EvvaDex.Core.Licensing;
 
 public enum LicenceValidationStatus { Valid, Invalid, WrongComputer, Expired, ClockChanged }
+
 /// <summary>
-/// Overall licence state of the running app.
+/// What a verified token grants: its kind ("trial" or "paid"), identity, dates and transfers used.
 /// </summary>
-public enum LicenceSessionStatus
+public sealed record SignedLicence(
+    string Kind,
+    string LicenceId,
+    DateTimeOffset IssuedAt,
+    DateTimeOffset? ExpiresAt,
+    int Transfers);
+
+/// <summary>
+/// The outcome of checking one token; Licence is present once the token's signature and shape hold.
+/// </summary>
+public sealed record LicenceValidation(LicenceValidationStatus Status, SignedLicence? Licence = null)
 {
-    NotActivated,
-    TrialActive,
-    PaidActive,
-    TrialExpired,
-    ClockChanged,
-    InvalidLicence,
-    RecoveryRequired,
-    StorageUnavailable,
-    Busy,
-    DeactivationPending,
-    Deactivated
+    [MemberNotNullWhen(true, nameof(Licence))]
+    public bool CanUseApplication => Status == LicenceValidationStatus.Valid && Licence is not null;
 }

@@ -59,14 +59,14 @@ public sealed class LicenceActivation(LicenceSession session, ILicenceIssuer iss
         {
             var current = await session.CheckAsync(cancellationToken);
             // A paid licence is never replaced by a trial or another code.
-            if (current.Status == LicenceSessionStatus.PaidActive)
+            if (current.Status == LicenceSessionStatus.Licensed)
                 return new(current);
-            // A trial only starts from Missing; with a trial active, expired or deactivated, only
+            // A trial only starts from NotActivated; with a trial active, expired or deactivated, only
             // a code can proceed.
-            if (code is null && current.Status != LicenceSessionStatus.Missing)
+            if (code is null && current.Status != LicenceSessionStatus.NotActivated)
                 return new(current);
-            if (current.Status is not LicenceSessionStatus.Missing and not LicenceSessionStatus.TrialActive
-                and not LicenceSessionStatus.TrialExpired and not LicenceSessionStatus.Deactivated)
+            if (current.Status is not LicenceSessionStatus.NotActivated and not LicenceSessionStatus.Trial
+                and not LicenceSessionStatus.Expired and not LicenceSessionStatus.Deactivated)
                 return new(current);
 
             var reply = code is null

@@ -54,3 +54,21 @@ public interface ILicenceTransferActivation
     /// </summary>
     Task<LicenceActivationResult> DeactivateAsync(string code, CancellationToken cancellationToken = default);
 }
+
+/// <summary>
+/// The service's answer to a trial or activation request; Token is the signed licence on success.
+/// </summary>
+public sealed record ActivationReply(ActivationReplyStatus Status, string? Token);
+
+/// <summary>
+/// The licence state after a request, with the service's answer when the service was asked.
+/// </summary>
+public sealed record LicenceActivationResult(LicenceSessionResult Licence, ActivationReplyStatus? RequestStatus = null);
+
+internal sealed record LicenceRequest(
+    [property: JsonPropertyName("device_id")] string DeviceId,
+    [property: JsonPropertyName("code"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? Code = null,
+    [property: JsonPropertyName("token"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? Token = null,
+    [property: JsonPropertyName("request_id"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? RequestId = null);
+
+internal sealed record LicenceTokenReply([property: JsonPropertyName("token")] string? Token);
