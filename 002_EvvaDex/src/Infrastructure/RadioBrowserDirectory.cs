@@ -29,6 +29,11 @@ public sealed class RadioBrowserDirectory : IRadioDirectory, IDisposable
         _client.DefaultRequestHeaders.UserAgent.ParseAdd("EvvaDex/1.1.0 (+https://radio-player.example)");
     }
 
+    /// <summary>Finds its mirrors itself through DiscoverAsync.</summary>
+    public RadioBrowserDirectory() : this(new HttpClient(), DiscoverAsync)
+    {
+    }
+
     /// <summary>Selects randomized resolved addresses and canonicalizes each
     /// Radio Browser server identity through reverse DNS. Only names under the
     /// directory's API domain are accepted as mirrors.</summary>
