@@ -51,4 +51,12 @@ public static class AndroidLibrary
     public static IReadOnlyList<string> Categories(IEnumerable<LibraryItem> items) =>
         items.Select(i => i.Group).Where(g => !string.IsNullOrWhiteSpace(g)).Distinct()
             .OrderBy(g => g, StringComparer.OrdinalIgnoreCase).ToArray();
+
+    /// <summary>
+    /// Channels become video items in playlist order, grouped by their category; a logo is kept as
+    /// artwork only when it is HTTPS.
+    /// </summary>
+    public static IReadOnlyList<LibraryItem> FromPlaylist(EvvaDex.Core.IptvPlaylist playlist) =>
+        playlist.Channels.Select(c => new LibraryItem(SafeTitle(c.Name), c.Stream.AbsoluteUri, c.Group, false,
+            c.Logo?.Scheme == Uri.UriSchemeHttps ? c.Logo.AbsoluteUri : null)).ToArray();
 }

@@ -21,7 +21,7 @@ public static class AndroidAppearance
 
 public sealed class AndroidChannelGuideCache
 {
-    private readonly Dictionary<string, (long Loaded, IReadOnlyList<IptvProgramme> Items)> entries = [];
+    private readonly Dictionary<string, (long Loaded, IReadOnlyList<IptvProgramme>? Items)> entries = [];
 
     public int Count => entries.Count;
 
