@@ -10,13 +10,9 @@ using Android.Media;
 using Android.OS;
 using Android.Text;
 using Android.Views;
-using Android.Views.Animations;
-using Android.Views.InputMethods;
-using Android.Webkit;
 using Android.Widget;
 using AndroidX.Media3.Common;
 using AndroidX.Media3.ExoPlayer;
-using Java.Util;
 using EvvaDex.Android.Foundation;
 using PlayerView = AndroidX.Media3.UI.PlayerView;
 

@@ -6,7 +6,6 @@ using Android.OS;
 using Android.Views;
 using Android.Widget;
 using EvvaDex.Android.Foundation;
-using Java.Interop;
 using Java.Security;
 
 namespace EvvaDex.AndroidApp;

@@ -4,7 +4,6 @@ using Android.OS;
 using Android.Views;
 using Android.Widget;
 using EvvaDex.Android;
-using Java.Interop;
 
 namespace EvvaDex.AndroidApp;
 
