@@ -43,8 +43,8 @@ public sealed partial class MainActivity : Activity
     IReadOnlyList<PodcastEpisode> podcastDownloadList = [];
     bool canSavePodcastFollows = true;
 
-    string RadioFavouritesPath => Path.Combine(FilesDir!.AbsolutePath, "radio-favourites-v1.json");
-    string PodcastFollowsPath => Path.Combine(FilesDir!.AbsolutePath, "podcast-follows-v1.json");
+    string RadioFavouritesPath => System.IO.Path.Combine(FilesDir!.AbsolutePath, "radio-favourites-v1.json");
+    string PodcastFollowsPath => System.IO.Path.Combine(FilesDir!.AbsolutePath, "podcast-follows-v1.json");
     const string PodcastPositions = "podcast-positions-v1";
 
     void CancelProviderReconnect()
