@@ -173,7 +173,7 @@ public sealed partial class MainActivity : Activity
             root.RemoveView(workspace);
             phoneLandscapeScroll.AddView(workspace, new FrameLayout.LayoutParams(-1, -2));
             root.AddView(phoneLandscapeScroll, index, new LinearLayout.LayoutParams(-1, 0, 1));
-            phoneResultsLayout = phoneResults.LayoutParameters;
+            phoneResultsLayout = phoneResults.LayoutParameters!;
         }
         else if (!scroll && workspace.Parent == phoneLandscapeScroll)
         {

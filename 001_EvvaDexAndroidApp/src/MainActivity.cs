@@ -19,6 +19,7 @@ using EvvaDex.Core;
 using EvvaDex.Infrastructure;
 using AndroidUri = Android.Net.Uri;
 using AndroidColor = Android.Graphics.Color;
+using Path = System.IO.Path;
 
 namespace EvvaDex.AndroidApp;
 
