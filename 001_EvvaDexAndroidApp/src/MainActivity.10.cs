@@ -80,9 +80,6 @@ public sealed partial class MainActivity : Activity
     /// </summary>
     void ApplyPhoneLayout()
     {
-        // OnCreate applies sizes only after BuildPhoneLayout, but a configuration change can come
-        // earlier.
-        if (phoneHeader is null || iptvDeck is null) return;
         bool phone = IsPhoneLayout, compact = PhoneCompactPlayer, keyboard = phone && phoneKeyboardVisible;
         phoneHeader.Visibility = phone ? ViewStates.Visible : ViewStates.Gone;
         // ApplyModernMedia names the modern sections in the title; other sections show the brand.
