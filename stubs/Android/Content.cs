@@ -127,8 +127,6 @@ namespace Android.Content
         public Intent PutExtra(string name, string? value) { extras[name] = value; return this; }
         public Intent PutExtra(string name, string[]? value) { extras[name] = value; return this; }
         public bool GetBooleanExtra(string name, bool defaultValue) => extras.GetValueOrDefault(name) is bool value ? value : defaultValue;
-        public string? GetStringExtra(string name) => extras.GetValueOrDefault(name) as string;
-        public string[]? GetStringArrayExtra(string name) => extras.GetValueOrDefault(name) as string[];
     }
 
     public class ClipData : Java.Lang.Object

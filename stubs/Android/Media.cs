@@ -259,7 +259,6 @@ namespace AndroidX.Media3.UI
         public bool ControllerVisible { get; private set; }
         public void SetControllerVisibilityListener(IControllerVisibilityListener? listener) => this.listener = listener;
         public void ShowController() { if (ControllerVisible) return; ControllerVisible = true; listener?.OnVisibilityChanged((int)Android.Views.ViewStates.Visible); }
-        public void HideController() { if (!ControllerVisible) return; ControllerVisible = false; listener?.OnVisibilityChanged((int)Android.Views.ViewStates.Gone); }
         public interface IControllerVisibilityListener : IDisposable { void OnVisibilityChanged(int visibility); }
     }
 }
