@@ -241,10 +241,12 @@ public sealed partial class MainActivity : Activity
     void ApplyVodLayout()
     {
         var vod = IsVodBrowser;
-        if (vodEpisodeBar is null || vod == vodLayoutApplied) return;
+        if (vodEpisodeBar is null) return;
+        // UpdateLiveCategories hides the button again where the Live TV side list replaces it.
+        categories.Visibility = vod ? ViewStates.Gone : ViewStates.Visible;
+        if (vod == vodLayoutApplied) return;
         vodLayoutApplied = vod;
         vodEpisodeBar.Visibility = vodStatus.Visibility = vod ? ViewStates.Visible : ViewStates.Gone;
-        categories.Visibility = vod ? ViewStates.Gone : ViewStates.Visible;
         // ApplySize widens the library pane, and the phone layout hides the player pane, for VOD.
         ApplySize();
     }
