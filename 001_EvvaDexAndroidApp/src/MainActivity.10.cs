@@ -117,8 +117,9 @@ public sealed partial class MainActivity : Activity
         bool scroll = IsShortPhoneLayout;
         SetLandscapeScroll(scroll);
         workspace.Orientation = Orientation.Vertical;
-        // An expanded player takes the whole workspace; the library returns when it collapses.
-        libraryPane.Visibility = phonePlayerExpanded ? ViewStates.Gone : ViewStates.Visible;
+        // An expanded player takes the whole workspace; the library returns when it collapses, and
+        // stays in the movie and series browser, which hides the player.
+        libraryPane.Visibility = phonePlayerExpanded && !IsVodBrowser ? ViewStates.Gone : ViewStates.Visible;
         libraryPane.LayoutParameters = new LinearLayout.LayoutParams(-1, scroll ? -2 : 0, scroll ? 0 : 1);
         iptvDeck.Visibility = keyboard || IsVodBrowser ? ViewStates.Gone : ViewStates.Visible;
         iptvDeck.LayoutParameters = phonePlayerExpanded ? new LinearLayout.LayoutParams(-1, 0, 1) : new LinearLayout.LayoutParams(-1, -2) { TopMargin = Dp(8) };
