@@ -363,10 +363,10 @@ public sealed partial class MainActivity : Activity
         if (search && term!.Length == 0) { status.Text = "Type a station name or genre above, then choose Search."; return; }
         var query = new RadioQuery { CountryCode = countryCode, Genre = genre, Search = term };
         var refresh = !radioFavouritesView && radioShown == query.ToString();
-        radioFavouritesView = false;
         status.Text = search ? $"Searching the radio directory for “{term}”…" : "Loading stations…";
         var stations = await RadioRequest(token => radioDirectory.StationsAsync(query, refresh, token));
         if (stations is null) return;
+        radioFavouritesView = false;
         radioResults = AndroidRadio.Supported(stations);
         radioShown = query.ToString();
         page = 0; category = null; mediaVisible = 80;
