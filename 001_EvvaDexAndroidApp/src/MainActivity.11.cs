@@ -434,8 +434,9 @@ public sealed partial class MainActivity : Activity
                 if (saved >= 0) radioFavourites.RemoveAll(f => f.Location == item.Location);
                 else if (radioFavourites.Count >= 200) { status.Text = "Favourites are full (200 stations maximum)."; return; }
                 else radioFavourites.Add(item);
+                status.Text = saved >= 0 ? "Removed from favourites." : $"Added to favourites · {radioFavourites.Count} stations.";
+                // A failed save replaces the message above with its own.
                 SaveJson(RadioFavouritesPath, radioFavourites, canSaveRadioFavourites, "favourites");
-                status.Text = saved >= 0 ? "Removed from favourites." : $"Added to favourites · {radioFavourites.Count} saved.";
                 if (radioFavouritesView) RenderLibrary();
             })
             .SetNegativeButton("Cancel", (_, _) => { })
