@@ -145,6 +145,14 @@ public sealed class RadioPodcastTests : IDisposable
     }
 
     [Fact]
+    public async Task AnHtmlPageIsNotAFeed()
+    {
+        using var http = new PodcastHttp(new Handler(_ => Ok("<!DOCTYPE html><html><body>Sign in<br></body></html>")));
+
+        await Assert.ThrowsAsync<InvalidDataException>(() => PodcastFeed.LoadAsync(http, new Uri("https://feeds.test/page"), default));
+    }
+
+    [Fact]
     public void FollowsAreRestoredFromTheirSavedJson()
     {
         var news = new PodcastDiscovery(new Uri("https://feeds.test/news"), "News", "Newsroom", null);

@@ -33,7 +33,17 @@ public static class PodcastFeed
     {
         // No DTD is processed and nothing outside the document is resolved.
         using var reader = XmlReader.Create(xml, new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null });
-        var channel = XDocument.Load(reader).Root?.Element("channel") ?? throw new InvalidDataException("Not a podcast feed.");
+        XDocument document;
+        try
+        {
+            document = XDocument.Load(reader);
+        }
+        catch (XmlException error)
+        {
+            // A page that is not XML, such as HTML, is not a feed either.
+            throw new InvalidDataException("Not a podcast feed.", error);
+        }
+        var channel = document.Root?.Element("channel") ?? throw new InvalidDataException("Not a podcast feed.");
         var title = RadioStation.Text(channel.Element("title")?.Value, 200);
         var artwork = Image(channel) ?? RadioStation.WebUri(channel.Element("image")?.Element("url")?.Value.Trim());
         var episodes = new List<PodcastEpisode>();
