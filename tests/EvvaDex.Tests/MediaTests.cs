@@ -298,7 +298,7 @@ public sealed class MediaTests : IDisposable
     [
         ("OEBPS/cover.xhtml", """<html><head><title>Tale</title></head><body><img src="p.png"/></body></html>"""),
         ("OEBPS/Text/two.xhtml", """<?xml version="1.0"?><!DOCTYPE html><html><head><title>Tale</title><style>p{}</style></head><body><h2>The <i>Start</i></h2><p>Once   upon	a time&nbsp;&amp; more.</p><script>alert(1)</script><p>Line one<br/>line two</p></body></html>"""),
-        ("OEBPS/Text/ch 1.xhtml", """<html><head><title>Ending</title></head><body><div>The end.</div></body></html>"""),
+        ("OEBPS/Text/ch 1.xhtml", """<html><head><title>Ending</title></head><body><div>The end.</div><table><tr><td>one</td><td>two</td></tr></table></body></html>"""),
     ];
 
     [Fact]
@@ -310,7 +310,7 @@ public sealed class MediaTests : IDisposable
 
         Assert.Equal(("A Tale", "Ann Writer"), (book.Title, book.Author));
         Assert.Equal(
-            [new BookChapter("The Start", "The Start\n\nOnce upon a time\u00a0& more.\n\nLine one\nline two"), new BookChapter("Ending", "The end.")],
+            [new BookChapter("The Start", "The Start\n\nOnce upon a time\u00a0& more.\n\nLine one\nline two"), new BookChapter("Ending", "The end.\n\none\n\ntwo")],
             book.Chapters);
     }
 
