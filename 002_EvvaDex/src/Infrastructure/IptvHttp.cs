@@ -3,7 +3,8 @@ using System.Net;
 namespace EvvaDex.Infrastructure;
 
 /// <summary>
-/// Bounded reads and text cleaning shared by the provider client and the playlist loader.
+/// Bounded reads and text cleaning shared by the provider client, the playlist loader and
+/// AndroidLibrary.SafeTitle.
 /// </summary>
 internal static class IptvHttp
 {

@@ -1,3 +1,5 @@
+using EvvaDex.Infrastructure;
+
 namespace EvvaDex.Android.Foundation;
 
 /// <summary>
@@ -9,12 +11,7 @@ public static class AndroidLibrary
     /// Control characters are dropped and the trimmed title is cut to 200 characters; a missing or
     /// blank title becomes "Untitled".
     /// </summary>
-    public static string SafeTitle(string? raw)
-    {
-        var text = new string([.. (raw ?? "").Where(c => !char.IsControl(c))]).Trim();
-        if (text.Length > 200) text = text[..200].TrimEnd();
-        return text.Length == 0 ? "Untitled" : text;
-    }
+    public static string SafeTitle(string? raw) => IptvHttp.Clean(raw) is { Length: > 0 } text ? text : "Untitled";
 
     /// <summary>
     /// Only HTTPS addresses and content: documents granted on the device can be played.
