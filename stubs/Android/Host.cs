@@ -1,5 +1,6 @@
 // Stand-in for the Android host: the device a host program drives. It holds the device folder,
-// the activity stack, open dialogs, running services and notifications, and answers pickers.
+// the activity stack (a ClearTop start returns to an activity of that class already in it), open
+// dialogs, running services and notifications, and answers pickers.
 using Android.App;
 using Android.Content;
 using Android.OS;
@@ -68,6 +69,13 @@ public sealed class Device
     {
         if (intent.Component is { } type && type.IsSubclassOf(typeof(Activity)))
         {
+            // ClearTop brings back an activity of that class already in the stack: those above it finish.
+            if (intent.Flags.HasFlag(ActivityFlags.ClearTop) && stack.FindLastIndex(a => a.GetType() == type) is var found and >= 0)
+            {
+                foreach (var above in Enumerable.Reverse(stack[(found + 1)..])) Close(above, resumeTop: false);
+                stack[found].MoveTo(Activity.Life.Resumed);
+                return;
+            }
             var below = Top;
             var next = (Activity)Activator.CreateInstance(type)!;
             next.Intent = intent;
@@ -88,11 +96,11 @@ public sealed class Device
 
     internal void Finished(Activity activity) => Looper.MainLooper.Enqueue(() => Close(activity), 0, null);
 
-    void Close(Activity activity)
+    void Close(Activity activity, bool resumeTop = true)
     {
         if (!stack.Remove(activity)) return;
         if (activity.State == Activity.Life.Resumed) activity.MoveTo(Activity.Life.Started);
-        Top?.MoveTo(Activity.Life.Resumed);
+        if (resumeTop) Top?.MoveTo(Activity.Life.Resumed);
         activity.MoveTo(Activity.Life.Destroyed);
         foreach (var dialog in dialogs.Where(d => d.Context == activity).ToArray()) dialog.Dismiss();
     }

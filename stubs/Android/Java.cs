@@ -40,6 +40,7 @@ namespace Java.IO
         public File(string path) => AbsolutePath = System.IO.Path.GetFullPath(path);
         public File(File? parent, string child) : this(parent is null ? child : System.IO.Path.Combine(parent.AbsolutePath, child)) { }
         public string AbsolutePath { get; }
-        public string CanonicalPath => new FileInfo(AbsolutePath).ResolveLinkTarget(true)?.FullName ?? AbsolutePath;
+        /// <summary>Links are resolved where the path exists; a path not made yet is its own canonical path.</summary>
+        public string CanonicalPath => System.IO.Path.Exists(AbsolutePath) ? new FileInfo(AbsolutePath).ResolveLinkTarget(true)?.FullName ?? AbsolutePath : AbsolutePath;
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for the Android host: media parts that decode nothing. The player keeps its media item
-// and play state; the media session and metadata reader hold what they are given.
+// and play state and advances its position with the clock while playing; the metadata reader reads
+// ID3v2 text frames through TagLib#; the media session holds what it is given.
 using Android.Content;
 using AndroidX.Media3.Common;
 using AndroidX.Media3.DataSource;
@@ -11,14 +12,29 @@ namespace Android.Media
     public enum MetadataKey { CdTrackNumber = 0, Album = 1, Artist = 2, Title = 7, Albumartist = 13, DiscNumber = 14 }
     public enum Option { PreviousSync = 0, NextSync = 1, ClosestSync = 2, Closest = 3 }
 
-    /// <summary>Opens the document but reads no tags or pictures from it.</summary>
+    /// <summary>Opens the document and reads its ID3v2 text frames (through TagLib#); no pictures or frames.</summary>
     public sealed class MediaMetadataRetriever : Java.Lang.Object
     {
+        static readonly Dictionary<MetadataKey, string> Frames = new()
+        {
+            [MetadataKey.Title] = "TIT2", [MetadataKey.Artist] = "TPE1", [MetadataKey.Album] = "TALB",
+            [MetadataKey.Albumartist] = "TPE2", [MetadataKey.DiscNumber] = "TPOS", [MetadataKey.CdTrackNumber] = "TRCK",
+        };
+        TagLib.Id3v2.Tag? tag;
+
         public void SetDataSource(Context? context, Uri? uri)
         {
-            if (!File.Exists(Android.Provider.DocumentsContract.PathOf(uri!))) throw new ArgumentException("Cannot open " + uri);
+            var path = Android.Provider.DocumentsContract.PathOf(uri!);
+            if (!File.Exists(path)) throw new ArgumentException("Cannot open " + uri);
+            try
+            {
+                using var file = TagLib.File.Create(path, TagLib.ReadStyle.None);
+                tag = file.GetTag(TagLib.TagTypes.Id3v2) as TagLib.Id3v2.Tag;
+            }
+            catch (Exception e) when (e is TagLib.UnsupportedFormatException or TagLib.CorruptFileException) { tag = null; }
         }
-        public string? ExtractMetadata(MetadataKey keyCode) => null;
+        public string? ExtractMetadata(MetadataKey keyCode) =>
+            tag is null ? null : TagLib.Id3v2.TextInformationFrame.Get(tag, Frames[keyCode], false)?.ToString();
         public byte[]? GetEmbeddedPicture() => null;
         public Android.Graphics.Bitmap? GetScaledFrameAtTime(long timeUs, Option option, int dstWidth, int dstHeight) => null;
     }
@@ -217,30 +233,37 @@ namespace AndroidX.Media3.ExoPlayer
         public IExoPlayer? Build() => new Player();
     }
 
-    /// <summary>Keeps the media item and play state; nothing is decoded, so it never fails or advances.</summary>
+    /// <summary>
+    /// Keeps the media item and play state; nothing is decoded, so it never fails and the length of
+    /// the media is never known, but while it plays its position advances with the clock at its speed.
+    /// </summary>
     sealed class Player : Java.Lang.Object, IExoPlayer
     {
-        public bool PlayWhenReady { get; set; }
-        public int PlaybackState { get; private set; } = IPlayer.StateIdle;
+        bool playWhenReady;
+        int playbackState = IPlayer.StateIdle;
+        long position, since;
+        public bool PlayWhenReady { get => playWhenReady; set { Settle(); playWhenReady = value; } }
+        public int PlaybackState { get => playbackState; private set { Settle(); playbackState = value; } }
         public bool IsPlaying => PlayWhenReady && PlaybackState == IPlayer.StateReady;
         public PlaybackException? PlayerError => null;
-        public long CurrentPosition { get; private set; }
+        public long CurrentPosition => position + (IsPlaying ? (long)((Environment.TickCount64 - since) * PlaybackParameters.Speed) : 0);
         public float Volume { get; set; } = 1;
-        /// <summary>Nothing is decoded, so the length of the media is never known.</summary>
         public long Duration => C.TimeUnset;
         public PlaybackParameters PlaybackParameters { get; private set; } = new(1);
         public MediaItem? CurrentMediaItem { get; private set; }
         public int WakeMode { get; private set; }
         public AudioAttributes? Attributes { get; private set; }
+        /// <summary>Fixes the position reached so far, from which the clock counts again.</summary>
+        void Settle() => (position, since) = (CurrentPosition, Environment.TickCount64);
         public void Play() => PlayWhenReady = true;
         public void Pause() => PlayWhenReady = false;
         public void Prepare() { if (PlaybackState == IPlayer.StateIdle) PlaybackState = CurrentMediaItem is null ? IPlayer.StateEnded : IPlayer.StateReady; }
         public void Stop() => PlaybackState = IPlayer.StateIdle;
-        public void SeekTo(long positionMs) { CurrentPosition = Math.Max(0, positionMs); if (PlaybackState == IPlayer.StateEnded && CurrentMediaItem is not null) PlaybackState = IPlayer.StateReady; }
-        public void SetMediaItem(MediaItem? mediaItem) { CurrentMediaItem = mediaItem; CurrentPosition = 0; if (PlaybackState != IPlayer.StateIdle) PlaybackState = mediaItem is null ? IPlayer.StateEnded : IPlayer.StateReady; }
+        public void SeekTo(long positionMs) { Settle(); position = Math.Max(0, positionMs); if (PlaybackState == IPlayer.StateEnded && CurrentMediaItem is not null) PlaybackState = IPlayer.StateReady; }
+        public void SetMediaItem(MediaItem? mediaItem) { Settle(); CurrentMediaItem = mediaItem; position = 0; if (PlaybackState != IPlayer.StateIdle) PlaybackState = mediaItem is null ? IPlayer.StateEnded : IPlayer.StateReady; }
         public void SetMediaSource(IMediaSource? mediaSource) => SetMediaItem(mediaSource?.MediaItem);
         public void ClearMediaItems() => SetMediaItem(null);
-        public void SetPlaybackSpeed(float speed) => PlaybackParameters = new(speed);
+        public void SetPlaybackSpeed(float speed) { Settle(); PlaybackParameters = new(speed); }
         public void SetWakeMode(int wakeMode) => WakeMode = wakeMode;
         public void SetAudioAttributes(AudioAttributes? audioAttributes, bool handleAudioFocus) => Attributes = audioAttributes;
         public void Release() { PlayWhenReady = false; PlaybackState = IPlayer.StateIdle; CurrentMediaItem = null; }

@@ -1,5 +1,6 @@
 // Stand-in for the Android host: views that keep their properties, text and children in memory
-// (no layout or drawing pass runs), windows, keys and insets.
+// (no layout or drawing pass runs, so a view shown on an activity's screen takes its layout size or
+// the screen's as its visible area), windows, keys and insets.
 using Android.Content;
 using Android.Graphics;
 using Android.Graphics.Drawables;
@@ -72,8 +73,21 @@ namespace Android.Views
         public bool Post(Action action) { Looper.MainLooper.Enqueue(action, 0, this); return true; }
         public bool RequestFocus() => Focusable && Enabled;
         public void Invalidate() { }
-        /// <summary>No layout pass runs, so no view has an area on screen.</summary>
-        public bool GetGlobalVisibleRect(Rect rect) => false;
+        /// <summary>
+        /// No layout pass runs: a view shown along its whole chain up to an activity's content has
+        /// its layout size, or the screen's, from the top left corner; any other view has no area.
+        /// </summary>
+        public bool GetGlobalVisibleRect(Rect rect)
+        {
+            var view = this;
+            for (; view.Parent is not null; view = view.Parent) if (view.Visibility != ViewStates.Visible) return false;
+            if (view.Visibility != ViewStates.Visible || view.Context is not App.Activity activity || activity.ContentFrame != view) return false;
+            var device = StandIn.Device.Current;
+            (rect.Left, rect.Top) = (0, 0);
+            rect.Right = LayoutParameters?.Width > 0 ? LayoutParameters.Width : (int)(device.WidthDp * device.Density);
+            rect.Bottom = LayoutParameters?.Height > 0 ? LayoutParameters.Height : (int)(device.HeightDp * device.Density);
+            return true;
+        }
         public virtual T? FindViewById<T>(int id) where T : View => Id == id ? this as T : null;
         public void SetOnApplyWindowInsetsListener(IOnApplyWindowInsetsListener? listener) => InsetsListener = listener;
         protected virtual void OnDraw(Canvas canvas) { }

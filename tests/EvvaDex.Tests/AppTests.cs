@@ -1,29 +1,59 @@
+using System.Reflection;
+using System.Security.Cryptography;
 using Android.App;
+using Android.Content;
 using Android.StandIn;
 using Android.Views;
 using Android.Widget;
 using EvvaDex.AndroidApp;
+using EvvaDex.Core.Licensing;
+using EvvaDex.Infrastructure.Licensing;
 using Xunit;
 
 namespace EvvaDex.Tests;
 
 /// <summary>
-/// The app's own activities on the Android stand-in, launched as the example launches them, on one
-/// new device whose licence service (the maker's server) cannot be reached.
+/// The app's own activities on the Android stand-in, launched as the example launches them, each
+/// test on a new device whose licence service (the maker's server) cannot be reached.
 /// </summary>
-public sealed class AppTests
+public sealed class AppTests : IDisposable
 {
-    static readonly Lazy<Device> Phone = new(() =>
+    const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
+    static readonly Assembly App = typeof(MainActivity).Assembly;
+    static readonly Type Runtime = App.GetType("EvvaDex.AndroidApp.AndroidLicenceRuntime")!;
+    readonly Device Device;
+
+    public AppTests()
     {
         var folder = Path.Combine(Path.GetTempPath(), "evvadex-app-" + Guid.NewGuid().ToString("N"));
         var assets = Directory.CreateDirectory(Path.Combine(folder, "assets")).FullName;
         // 25,000 characters make three notice pages: 12,000, 12,000 and 1,000.
         File.WriteAllText(Path.Combine(assets, "ThirdPartyNotices.txt"), new string('n', 25_000));
-        return new Device(Path.Combine(folder, "device"), assets);
-    });
-    static Device Device => Phone.Value;
+        Device = new Device(Path.Combine(folder, "device"), assets);
+        // The licence runtime is one a process; the next Get makes it anew for this device.
+        Runtime.GetField("current", Hidden)!.SetValue(null, null);
+    }
 
-    static LicenceActivity OpenLicence()
+    public void Dispose()
+    {
+        foreach (var activity in Device.Activities.Reverse().ToArray()) Device.Run(activity.Finish);
+    }
+
+    /// <summary>
+    /// Puts a licence key the test made, and an issuer that signs trials with it, behind the app's
+    /// licence runtime, as the licence tests join them; the app's own licence check stays in force.
+    /// </summary>
+    void GrantTrialsSignedBy(RSA key)
+    {
+        var runtime = Runtime.GetMethod("Get")!.Invoke(null, [Device.Application]);
+        var device = App.GetType("EvvaDex.AndroidApp.AndroidLicenceDevice")!;
+        var id = (string)device.GetMethod("Read")!.Invoke(null, [Device.Application])!;
+        var store = (ILicenceStateStore)device.GetMethod("Store")!.Invoke(null, [Device.Application])!;
+        var session = new LicenceSession(new SignedLicenceVerifier(key.ExportSubjectPublicKeyInfoPem()), store, id);
+        Runtime.GetField("activation", Hidden)!.SetValue(runtime, new LicenceActivation(session, new TrialIssuer(key), id));
+    }
+
+    LicenceActivity OpenLicence()
     {
         Device.Launch(typeof(LicenceActivity));
         var screen = (LicenceActivity)Device.Top!;
@@ -39,7 +69,7 @@ public sealed class AppTests
     // The licence message is the third plain text on the screen, after the title and the introduction.
     static string Message(Activity screen) => Views(screen.ContentFrame).OfType<TextView>()
         .Where(v => v is not Button and not EditText).ElementAt(2).Text!;
-    static void Tap(Button button) => Device.Run(() => button.PerformClick());
+    void Tap(View button) => Device.Run(() => button.PerformClick());
 
     [Fact]
     public void NewDeviceOffersTheTrialAndConsentGatesTheButtons()
@@ -124,11 +154,45 @@ public sealed class AppTests
     }
 
     [Fact]
+    public void TrialOpensTheMainScreenWhereAnAddedFolderListsItsMedia()
+    {
+        using var key = RSA.Create(2048);
+        GrantTrialsSignedBy(key);
+        var music = Directory.CreateDirectory(Path.Combine(Device.Folder, "documents", "Music")).FullName;
+        File.WriteAllBytes(Path.Combine(music, "First song.mp3"), []);
+        File.WriteAllBytes(Path.Combine(music, "Second song.mp3"), []);
+        var licence = OpenLicence();
+        Tap(Find<CheckBox>(licence, "I agree"));
+        Tap(Find<Button>(licence, "Start five-day trial"));
+        var go = Find<Button>(licence, "Continue to EvvaDex");
+        Assert.True(Device.PumpUntil(() => go.Enabled));
+
+        Tap(go);
+        var main = Assert.IsType<MainActivity>(Device.Top);
+        Device.Picker = _ => new Intent { Data = global::Android.Net.Uri.Parse("content://com.android.externalstorage.documents/tree/Music") };
+        Tap(Find<Button>(main, "＋ Add folder"));
+        Tap(Views(main.ContentFrame).First(v => v.Clickable && v is not Button && Views(v).OfType<TextView>().Any(t => t.Text!.EndsWith("Music"))));
+
+        var shown = Views(main.ContentFrame).OfType<TextView>().Select(t => t.Text).ToList();
+        Assert.Contains("First song.mp3", shown);
+        Assert.Contains("Second song.mp3", shown);
+    }
+
+    [Fact]
     public void BooksClosesAtOnceWithoutALicence()
     {
         var below = Device.Top;
         Device.Launch(typeof(BooksActivity));
         Assert.Same(below, Device.Top);
         Assert.DoesNotContain(Device.Activities, a => a is BooksActivity);
+    }
+
+    sealed class TrialIssuer(RSA key) : ILicenceIssuer
+    {
+        public Task<ActivationReply> StartTrialAsync(string deviceId, CancellationToken cancellationToken = default) =>
+            Task.FromResult(new ActivationReply(ActivationReplyStatus.Success, LicensingTests.Sign(key, "trial", DateTimeOffset.UtcNow, deviceId)));
+
+        public Task<ActivationReply> ActivateAsync(string deviceId, string code, CancellationToken cancellationToken = default) =>
+            Task.FromResult(new ActivationReply(ActivationReplyStatus.Rejected, null));
     }
 }

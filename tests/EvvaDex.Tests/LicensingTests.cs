@@ -41,13 +41,17 @@ public sealed class LicensingTests : IDisposable
     // Joined as AndroidLicenceRuntime joins them; a new instance stands for a restarted app.
     LicenceActivation App(TimeProvider? clock = null) => new(Session(clock), issuer, device);
 
-    string Token(string kind, DateTimeOffset issued, string id = "licence-1", int transfers = 0, string? forDevice = null)
+    string Token(string kind, DateTimeOffset issued, string id = "licence-1", int transfers = 0, string? forDevice = null) =>
+        Sign(key, kind, issued, forDevice ?? device, id, transfers);
+
+    /// <summary>A licence token as the licence service issues it, signed with a key the test made.</summary>
+    internal static string Sign(RSA key, string kind, DateTimeOffset issued, string device, string id = "licence-1", int transfers = 0)
     {
         var payload = Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(new Dictionary<string, object?>
         {
             ["kind"] = kind,
             ["licence_id"] = id,
-            ["device_id"] = forDevice ?? device,
+            ["device_id"] = device,
             ["issued_at"] = issued.ToUnixTimeSeconds(),
             ["expires_at"] = kind == "trial" ? (issued + LicenceTerms.TrialDuration).ToUnixTimeSeconds() : null,
             ["transfers"] = transfers
