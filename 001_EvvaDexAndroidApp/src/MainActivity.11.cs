@@ -40,6 +40,8 @@ public sealed partial class MainActivity : Activity
     readonly PodcastHttp podcastHttp = new();
     readonly List<PodcastDiscovery> podcastFollows = [];
     IReadOnlyList<PodcastDiscovery> podcastResults = [];
+    // True while podcastResults holds the Following list rather than search results.
+    bool podcastFollowsView;
     IReadOnlyList<PodcastEpisode> podcastDownloadList = [];
     bool canSavePodcastFollows = true;
 
@@ -482,6 +484,7 @@ public sealed partial class MainActivity : Activity
         // A show, search or downloads list from an earlier visit stays as it was.
         if (podcastShow is not null || showingPodcastDownloads || podcastResults.Count > 0 || podcastFollows.Count == 0) return;
         podcastResults = [.. podcastFollows];
+        podcastFollowsView = true;
         ResetPodcastList();
     }
 
@@ -566,6 +569,7 @@ public sealed partial class MainActivity : Activity
         podcastShow = null;
         showingPodcastDownloads = false;
         podcastResults = found;
+        podcastFollowsView = false;
         // The typed text went to the directory, so it must not filter the shows it found.
         ResetPodcastList();
         status.Text = found.Count == 0 ? $"No shows with HTTPS feeds found for “{term}”."
@@ -637,6 +641,7 @@ public sealed partial class MainActivity : Activity
         if (follow) podcastFollows.Add(show);
         status.Text = follow ? $"Following {show.Title}." : $"Unfollowed {show.Title}.";
         SaveJson(PodcastFollowsPath, podcastFollows, canSavePodcastFollows, "followed shows");
+        if (podcastFollowsView) { podcastResults = [.. podcastFollows]; RenderLibrary(); }
     }
 
     /// <summary>

@@ -331,6 +331,7 @@ public sealed partial class MainActivity : Activity
         player?.SeekTo(0L);
         EndBackgroundAudio();
         status.Text = "Stopped";
+        lastPlaybackStatus = "";
         wasPlaying = false;
     }
 

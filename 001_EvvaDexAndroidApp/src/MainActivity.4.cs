@@ -517,7 +517,7 @@ public sealed partial class MainActivity : Activity
         {
             Add("Discover", this.ChoosePodcastDiscovery);
             Add("Search", () => this.SearchPodcasts());
-            Add("Following", () => { this.podcastLoading?.Cancel(); this.showingPodcastDownloads = false; this.podcastShow = null; this.podcastResults = [.. this.podcastFollows]; this.ResetPodcastList(); });
+            Add("Following", () => { this.podcastLoading?.Cancel(); this.showingPodcastDownloads = false; this.podcastShow = null; this.podcastResults = [.. this.podcastFollows]; this.podcastFollowsView = true; this.ResetPodcastList(); });
             Add("Downloads", this.ShowPodcastDownloads);
             return;
         }

@@ -62,9 +62,17 @@ public sealed partial class MainActivity : Activity
     void ChooseAppSection()
     {
         new AAlertDialog.Builder(this).SetTitle("EvvaDex").SetItems(
-            new[] { "Media Player", "Books", "Karaoke", "StreamStage", "Radio", "Podcasts" },
-            (_, e) => { if (e.Which == 1) OpenBooks(); else SelectMode((LibraryMode)e.Which); })
+            new[] { "Media Player", "Books", "Karaoke", "StreamStage", "Radio", "Podcasts", "Jukebox" },
+            (_, e) => ChooseSection(e.Which))
             .SetNegativeButton("Close", (_, _) => { }).Show();
+    }
+    // In the section lists Books stands at 1, the value of LibraryMode.Jukebox, and Jukebox comes
+    // last; every other section's index is its LibraryMode value.
+    const int JukeboxSection = 6;
+    static int SectionIndex(LibraryMode mode) => mode == LibraryMode.Jukebox ? JukeboxSection : (int)mode;
+    void ChooseSection(int index)
+    {
+        if (index == 1) OpenBooks(); else SelectMode(index == JukeboxSection ? LibraryMode.Jukebox : (LibraryMode)index);
     }
     private void OpenBooks()
     {
@@ -204,7 +212,7 @@ public sealed partial class MainActivity : Activity
         var title = Label("EvvaDex", 22, AColor.White); title.SetSingleLine(true);
         // Same section list and index-to-mode mapping as ChooseAppSection; both must change
         // together.
-        title.Clickable = true; title.ContentDescription = "Choose EvvaDex section"; title.Click += (_, _) => new AAlertDialog.Builder(this).SetTitle("Choose section").SetItems(new[] { "Media Player", "Books", "Karaoke", "StreamStage", "Radio", "Podcasts" }, (_, e) => { if (e.Which == 1) OpenBooks(); else SelectMode((LibraryMode)e.Which); }).SetNegativeButton("Close", (_, _) => { }).Show();
+        title.Clickable = true; title.ContentDescription = "Choose EvvaDex section"; title.Click += (_, _) => new AAlertDialog.Builder(this).SetTitle("Choose section").SetItems(new[] { "Media Player", "Books", "Karaoke", "StreamStage", "Radio", "Podcasts", "Jukebox" }, (_, e) => ChooseSection(e.Which)).SetNegativeButton("Close", (_, _) => { }).Show();
         phoneHeader.AddView(title, new LinearLayout.LayoutParams(0, Dp(48), 1));
         // Menu indices depend on the array order; "Licence" (case 3) can only be chosen when the
         // licence runtime is required, because it is absent from the shorter list.

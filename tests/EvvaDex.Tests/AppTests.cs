@@ -1,5 +1,7 @@
+using System.Buffers.Binary;
 using System.Reflection;
 using System.Security.Cryptography;
+using System.Text;
 using Android.App;
 using Android.Content;
 using Android.StandIn;
@@ -61,9 +63,10 @@ public sealed class AppTests : IDisposable
         return screen;
     }
 
-    static IEnumerable<View> Views(View? view) => view is ViewGroup group
-        ? Enumerable.Range(0, group.ChildCount).SelectMany(i => Views(group.GetChildAt(i))).Prepend(view)
-        : view is null ? [] : [view];
+    // The views on screen: those shown, inside shown parents.
+    static IEnumerable<View> Views(View? view) => view is null || view.Visibility != ViewStates.Visible ? []
+        : view is ViewGroup group ? Enumerable.Range(0, group.ChildCount).SelectMany(i => Views(group.GetChildAt(i))).Prepend(view)
+        : [view];
     static T Find<T>(Activity screen, string text) where T : TextView =>
         Views(screen.ContentFrame).OfType<T>().Single(v => v.Text!.StartsWith(text) || v.Hint == text);
     // The licence message is the third plain text on the screen, after the title and the introduction.
@@ -153,14 +156,16 @@ public sealed class AppTests : IDisposable
         Assert.True(notices.IsDestroyed);
     }
 
-    [Fact]
-    public void TrialOpensTheMainScreenWhereAnAddedFolderListsItsMedia()
+    /// <summary>
+    /// Starts the trial on the licence screen, continues to the main screen, adds a Music folder
+    /// holding the songs through the picker and opens it.
+    /// </summary>
+    MainActivity MainScreenOnTrialWithFolder(params (string Name, byte[] Data)[] songs)
     {
         using var key = RSA.Create(2048);
         GrantTrialsSignedBy(key);
         var music = Directory.CreateDirectory(Path.Combine(Device.Folder, "documents", "Music")).FullName;
-        File.WriteAllBytes(Path.Combine(music, "First song.mp3"), []);
-        File.WriteAllBytes(Path.Combine(music, "Second song.mp3"), []);
+        foreach (var (name, data) in songs) File.WriteAllBytes(Path.Combine(music, name), data);
         var licence = OpenLicence();
         Tap(Find<CheckBox>(licence, "I agree"));
         Tap(Find<Button>(licence, "Start five-day trial"));
@@ -168,14 +173,64 @@ public sealed class AppTests : IDisposable
         Assert.True(Device.PumpUntil(() => go.Enabled));
 
         Tap(go);
-        var main = Assert.IsType<MainActivity>(Device.Top);
+        Assert.True(Device.PumpUntil(() => Device.Top is MainActivity));
+        var main = (MainActivity)Device.Top!;
         Device.Picker = _ => new Intent { Data = global::Android.Net.Uri.Parse("content://com.android.externalstorage.documents/tree/Music") };
         Tap(Find<Button>(main, "＋ Add folder"));
         Tap(Views(main.ContentFrame).First(v => v.Clickable && v is not Button && Views(v).OfType<TextView>().Any(t => t.Text!.EndsWith("Music"))));
+        Assert.True(Device.PumpUntil(() => Texts(main).Any(t => t!.StartsWith($"{songs.Length} media files"))));
+        return main;
+    }
 
-        var shown = Views(main.ContentFrame).OfType<TextView>().Select(t => t.Text).ToList();
-        Assert.Contains("First song.mp3", shown);
-        Assert.Contains("Second song.mp3", shown);
+    static List<string?> Texts(Activity screen) => Views(screen.ContentFrame).OfType<TextView>().Select(t => t.Text).ToList();
+
+    /// <summary>An MP3 file that holds only an ID3v2.3 tag with these text frames.</summary>
+    static byte[] Tagged(params (string Id, string Text)[] frames)
+    {
+        var body = frames.SelectMany(f => Encoding.ASCII.GetBytes(f.Id)
+            .Concat(BitConverter.GetBytes(BinaryPrimitives.ReverseEndianness(f.Text.Length + 1)))
+            .Concat(new byte[3]).Concat(Encoding.Latin1.GetBytes(f.Text))).ToArray();
+        return [.. "ID3"u8, 3, 0, 0, 0, 0, (byte)(body.Length >> 7), (byte)(body.Length & 127), .. body];
+    }
+
+    [Fact]
+    public void TrialOpensTheMainScreenWhereAnAddedFolderListsItsMedia()
+    {
+        var main = MainScreenOnTrialWithFolder(("First song.mp3", []), ("Second song.mp3", []));
+
+        Assert.Contains("First song.mp3", Texts(main));
+        Assert.Contains("Second song.mp3", Texts(main));
+    }
+
+    [Fact]
+    public void PlayPauseAfterStopPlaysAndSaysSoAgain()
+    {
+        var main = MainScreenOnTrialWithFolder(("First song.mp3", []));
+        Tap(Views(main.ContentFrame).First(v => v.Clickable && v is not Button && Views(v).OfType<TextView>().Any(t => t.Text == "First song.mp3")));
+        Assert.True(Device.PumpUntil(() => Texts(main).Contains("Playing • 0 queued")));
+
+        Tap(Find<Button>(main, "Stop"));
+        Assert.Contains("Stopped", Texts(main));
+        Tap(Find<Button>(main, "Play / Pause"));
+
+        Assert.True(Device.PumpUntil(() => Texts(main).Contains("Playing • 0 queued")));
+    }
+
+    [Fact]
+    public void JukeboxReadsMusicTagsIntoOneAlbum()
+    {
+        static byte[] Song(string title, string track) =>
+            Tagged(("TIT2", title), ("TPE1", "The Band"), ("TALB", "Great Album"), ("TRCK", track));
+        var main = MainScreenOnTrialWithFolder(("01.mp3", Song("Opening", "1/2")), ("02.mp3", Song("Closing", "2/2")));
+        var jukebox = Find<Button>(main, "Jukebox");
+
+        Tap(jukebox);
+        Assert.True(jukebox.Selected);
+        Tap(Find<Button>(main, "Read music tags"));
+
+        Assert.True(Device.PumpUntil(() => Texts(main).Contains("Music tags read: 2 items updated. Untagged files remain separate singles.")));
+        Assert.Contains("1 albums / singles • Page 1 of 1", Texts(main));
+        Assert.Contains("Great Album", Texts(main));
     }
 
     [Fact]

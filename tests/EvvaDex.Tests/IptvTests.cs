@@ -107,13 +107,15 @@ public class IptvTests
     public async Task ShowsNowAndNextForAChannel()
     {
         var now = DateTimeOffset.UtcNow;
-        string Listing(string title, int from, int to) =>
-            $$"""{"title":"{{Convert.ToBase64String(Encoding.UTF8.GetBytes(title))}}","start_timestamp":"{{now.AddMinutes(from).ToUnixTimeSeconds()}}","stop_timestamp":"{{now.AddMinutes(to).ToUnixTimeSeconds()}}"}""";
-        var (provider, api) = Provider(a => Json($$"""{"epg_listings":[{{Listing("Film", 20, 120)}},{{Listing("News at Six", -10, 20)}}]}"""));
+        string Listing(string title, int from, int to, bool plain = false) =>
+            $$"""{"title":"{{(plain ? title : Convert.ToBase64String(Encoding.UTF8.GetBytes(title)))}}","start_timestamp":"{{now.AddMinutes(from).ToUnixTimeSeconds()}}","stop_timestamp":"{{now.AddMinutes(to).ToUnixTimeSeconds()}}"}""";
+        // Plain titles whose letters read as base64 stay as sent: one with a space, one whose bytes are not UTF-8.
+        var (provider, api) = Provider(a => Json($$"""{"epg_listings":[{{Listing("Film", 20, 120)}},{{Listing("News at Six", -10, 20)}},{{Listing("Toon Time", 120, 150, true)}},{{Listing("Cartoons", 150, 180, true)}}]}"""));
         using var _ = provider;
         var guide = await provider.GuideAsync(new("Headlines", "News", new("https://tv.example/live/user/p%40ss/101.m3u8"), null, true, "101"), default);
 
         Assert.Contains("action=get_short_epg&stream_id=101", api.Sent[0]);
+        Assert.Equal(["News at Six", "Film", "Toon Time", "Cartoons"], guide.Select(p => p.Title));
         var summary = AndroidIptvPresentation.ProgrammeSummary(guide, now);
         Assert.StartsWith("Now: News at Six · " + guide[0].LocalTime + "\n\nNext: Film · ", summary);
         Assert.StartsWith("Now: Not supplied by provider\n\nNext: Not", AndroidIptvPresentation.ProgrammeSummary(guide, now.AddHours(3)));

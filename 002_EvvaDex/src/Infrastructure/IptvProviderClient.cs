@@ -124,8 +124,10 @@ public sealed class IptvProviderClient(HttpClient http)
                 stop <= start || stop > 253_402_300_799) continue;
             var title = Scalar(item, "title");
             var bytes = new byte[title.Length];
-            // Text that is not base64 is shown as sent.
-            if (Convert.TryFromBase64String(title, bytes, out var length)) title = Encoding.UTF8.GetString(bytes, 0, length);
+            // Text that is not base64 of UTF-8 (it holds white space, or decodes to bytes that are
+            // not UTF-8) is shown as sent.
+            if (!title.Any(char.IsWhiteSpace) && Convert.TryFromBase64String(title, bytes, out var length) &&
+                System.Text.Unicode.Utf8.IsValid(bytes.AsSpan(0, length))) title = Encoding.UTF8.GetString(bytes, 0, length);
             programmes.Add(new(IptvHttp.Clean(title), DateTimeOffset.FromUnixTimeSeconds(start), DateTimeOffset.FromUnixTimeSeconds(stop)));
         }
         return programmes.OrderBy(p => p.Start).ToArray();
