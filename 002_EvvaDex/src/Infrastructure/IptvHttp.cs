@@ -3,8 +3,8 @@ using System.Net;
 namespace EvvaDex.Infrastructure;
 
 /// <summary>
-/// Bounded reads and text cleaning shared by the provider client, the playlist loader and
-/// AndroidLibrary.SafeTitle.
+/// Bounded reads shared by the IPTV, radio and podcast clients, and text cleaning shared by the
+/// provider client, the playlist loader and AndroidLibrary.SafeTitle.
 /// </summary>
 internal static class IptvHttp
 {
@@ -17,19 +17,29 @@ internal static class IptvHttp
         using var response = await client.GetAsync(address, HttpCompletionOption.ResponseHeadersRead, token);
         if ((int)response.StatusCode is >= 300 and < 400) throw new InvalidDataException("Redirected response.");
         response.EnsureSuccessStatusCode();
-        // The stated size is checked first and the limit is still enforced while reading, since
-        // the header may be absent or understated.
-        if (response.Content.Headers.ContentLength > limit) throw new InvalidDataException("Response too large.");
-        await using var stream = await response.Content.ReadAsStreamAsync(token);
         using var data = new MemoryStream();
+        await CopyAsync(response, data, limit, "Response too large.", token);
+        return new ReadOnlyMemory<byte>(data.GetBuffer(), 0, (int)data.Length);
+    }
+
+    /// <summary>
+    /// Copies an answer's body into target and returns its length. More than limit bytes throws
+    /// InvalidDataException with the tooLarge message: the stated size is checked first, and the
+    /// limit is still enforced before each write, since the header may be absent or understated.
+    /// </summary>
+    public static async Task<long> CopyAsync(HttpResponseMessage response, Stream target, long limit, string tooLarge, CancellationToken token)
+    {
+        if (response.Content.Headers.ContentLength > limit) throw new InvalidDataException(tooLarge);
+        await using var stream = await response.Content.ReadAsStreamAsync(token);
         var buffer = new byte[81920];
+        long total = 0;
         int read;
         while ((read = await stream.ReadAsync(buffer, token)) != 0)
         {
-            if (data.Length + read > limit) throw new InvalidDataException("Response too large.");
-            data.Write(buffer, 0, read);
+            if ((total += read) > limit) throw new InvalidDataException(tooLarge);
+            await target.WriteAsync(buffer.AsMemory(0, read), token);
         }
-        return new ReadOnlyMemory<byte>(data.GetBuffer(), 0, (int)data.Length);
+        return total;
     }
 
     /// <summary>

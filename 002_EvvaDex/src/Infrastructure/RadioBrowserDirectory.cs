@@ -104,26 +104,10 @@ public sealed class RadioBrowserDirectory : IRadioDirectory, IDisposable
                         new Uri(host, path),
                         HttpCompletionOption.ResponseHeadersRead, deadline.Token);
                     response.EnsureSuccessStatusCode();
-                    // Check the server's stated size and still enforce it
-                    // while reading, before the complete buffer is retained.
-                    if (response.Content.Headers.ContentLength > (2u << 20))
-                    {
-                        throw new InvalidDataException("Directory response too large");
-                    }
-                    await using var stream = await response.Content.ReadAsStreamAsync(deadline.Token);
+                    // The buffer never grows past 2 MiB, even when the stated size was absent or
+                    // understated.
                     using var data = new MemoryStream();
-                    var buffer = new byte[8192];
-                    int read;
-                    while ((read = await stream.ReadAsync(buffer, deadline.Token)) != 0)
-                    {
-                        // Checked before writing, so the buffer never grows past 2 MiB even when
-                        // the header was absent or understated.
-                        if (data.Length + read > (2u << 20))
-                        {
-                            throw new InvalidDataException("Directory response too large");
-                        }
-                        data.Write(buffer, 0, read);
-                    }
+                    await IptvHttp.CopyAsync(response, data, 2u << 20, "Directory response too large", deadline.Token);
                     var json = System.Text.Encoding.UTF8.GetString(data.ToArray());
                     using var parsed = JsonDocument.Parse(json, new JsonDocumentOptions { MaxDepth = 16 });
                     // Only arrays are cached, so ParseStations and CategoriesAsync can call

@@ -46,8 +46,7 @@ public static class AndroidLibrary
         category is null ? items.ToArray() : items.Where(i => i.Group == category).ToArray();
 
     public static IReadOnlyList<string> Categories(IEnumerable<LibraryItem> items) =>
-        items.Select(i => i.Group).Where(g => !string.IsNullOrWhiteSpace(g)).Distinct()
-            .OrderBy(g => g, StringComparer.OrdinalIgnoreCase).ToArray();
+        IptvGroupOrdering.Order(items.Select(i => i.Group), live: false).ToArray();
 
     /// <summary>
     /// Channels become video items in playlist order, grouped by their category; a logo is kept as

@@ -39,13 +39,7 @@ public sealed record EpubBook(string Title, string Author, IReadOnlyList<BookCha
         {
             using var input = entry.Open();
             using var output = new MemoryStream();
-            var buffer = new byte[81920];
-            int read;
-            while ((read = input.Read(buffer)) > 0)
-            {
-                if ((budget -= read) < 0) throw new InvalidDataException("The book is too large to read.");
-                output.Write(buffer, 0, read);
-            }
+            Copy(input, output, ref budget, "The book is too large to read.");
             return output.ToArray();
         }
 
@@ -90,8 +84,9 @@ public sealed record EpubBook(string Title, string Author, IReadOnlyList<BookCha
             if (encrypted.Contains(path)) throw new NotSupportedException("Protected books are not supported.");
             if (Find(archive, path) is not { } entry) continue;
             using var reader = new StreamReader(new MemoryStream(Unpack(entry)), Encoding.UTF8, true);
-            string html = reader.ReadToEnd(), text = PlainText(html);
-            if (text.Length != 0) chapters.Add(new BookChapter(ChapterTitle(html, title, chapters.Count + 1), text));
+            // Hidden parts (the head, scripts and styles) are removed once for the text and the heading.
+            string html = reader.ReadToEnd(), visible = Hidden.Replace(html, " "), text = PlainText(visible);
+            if (text.Length != 0) chapters.Add(new BookChapter(ChapterTitle(html, visible, title, chapters.Count + 1), text));
         }
         if (chapters.Count == 0) throw new InvalidDataException("The book has no readable text.");
         return new EpubBook(title, author.Length == 0 ? "Unknown author" : AndroidLibrary.SafeTitle(author), chapters);
@@ -103,13 +98,8 @@ public sealed record EpubBook(string Title, string Author, IReadOnlyList<BookCha
         if (!epub.CanSeek)
         {
             var copy = new MemoryStream();
-            var buffer = new byte[81920];
-            int read;
-            while ((read = epub.Read(buffer)) > 0)
-            {
-                if (copy.Length + read > MaximumBytes) throw new InvalidDataException("Books over 40 MB are not supported.");
-                copy.Write(buffer, 0, read);
-            }
+            long room = MaximumBytes;
+            Copy(epub, copy, ref room, "Books over 40 MB are not supported.");
             copy.Position = 0;
             epub = copy;
         }
@@ -121,6 +111,18 @@ public sealed record EpubBook(string Title, string Author, IReadOnlyList<BookCha
         if (length >= 4 && head.AsSpan(0, 4).SequenceEqual("%PDF"u8)) throw new NotSupportedException("PDF books are not supported.");
         if (length >= 68 && head.AsSpan(60, 8).SequenceEqual("BOOKMOBI"u8)) throw new NotSupportedException("MOBI books are not supported.");
         return new ZipArchive(epub, ZipArchiveMode.Read, leaveOpen: true);
+    }
+
+    /// <summary>Copies from into to, counting every byte against budget; past it, throws InvalidDataException with the message.</summary>
+    static void Copy(Stream from, Stream to, ref long budget, string tooLarge)
+    {
+        var buffer = new byte[81920];
+        int read;
+        while ((read = from.Read(buffer)) > 0)
+        {
+            if ((budget -= read) < 0) throw new InvalidDataException(tooLarge);
+            to.Write(buffer, 0, read);
+        }
     }
 
     static ZipArchiveEntry? Find(ZipArchive archive, string path) =>
@@ -147,12 +149,12 @@ public sealed record EpubBook(string Title, string Author, IReadOnlyList<BookCha
     }
 
     /// <summary>
-    /// The body's text: blocks become paragraphs separated by a blank line, br a line break, and
-    /// other runs of white space one space.
+    /// The text of a chapter whose hidden parts are removed: blocks become paragraphs separated by
+    /// a blank line, br a line break, and other runs of white space one space.
     /// </summary>
-    static string PlainText(string html)
+    static string PlainText(string visible)
     {
-        html = Space.Replace(Hidden.Replace(html, " "), " ");
+        var html = Space.Replace(visible, " ");
         html = Break.Replace(html, m => m.Value.StartsWith("<br", StringComparison.OrdinalIgnoreCase) ? "\n" : "\n\n");
         var lines = WebUtility.HtmlDecode(Tag.Replace(html, "")).Split('\n').Select(l => l.Trim());
         return Blank.Replace(string.Join('\n', lines), "\n\n").Trim();
@@ -162,10 +164,10 @@ public sealed record EpubBook(string Title, string Author, IReadOnlyList<BookCha
     /// The first h1–h3 heading, else the page title when it is not just the book's title, else
     /// "Chapter N".
     /// </summary>
-    static string ChapterTitle(string html, string book, int number)
+    static string ChapterTitle(string html, string visible, string book, int number)
     {
         string Clean(Match match) => Space.Replace(WebUtility.HtmlDecode(Tag.Replace(match.Groups["text"].Value, " ")), " ").Trim();
-        var heading = Heading.Match(Hidden.Replace(html, " "));
+        var heading = Heading.Match(visible);
         string title = heading.Success ? Clean(heading) : "";
         if (title.Length == 0 && TitleTag.Match(html) is { Success: true } page && Clean(page) is { Length: > 0 } text && text != book) title = text;
         return title.Length == 0 ? "Chapter " + number : AndroidLibrary.SafeTitle(title);
