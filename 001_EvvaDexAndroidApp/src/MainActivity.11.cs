@@ -39,9 +39,8 @@ public sealed partial class MainActivity : Activity
     readonly ApplePodcastDirectory podcastDirectory = new();
     readonly PodcastHttp podcastHttp = new();
     readonly List<PodcastDiscovery> podcastFollows = [];
+    // Search results, or podcastFollows itself while the Following list is shown.
     IReadOnlyList<PodcastDiscovery> podcastResults = [];
-    // True while podcastResults holds the Following list rather than search results.
-    bool podcastFollowsView;
     IReadOnlyList<PodcastEpisode> podcastDownloadList = [];
     bool canSavePodcastFollows = true;
 
@@ -118,7 +117,7 @@ public sealed partial class MainActivity : Activity
 
     sealed partial class ProviderLoginForm
     {
-        const string Hint = "Details are saved only after a successful connection. Playback never starts automatically.";
+        internal const string Hint = "Details are saved only after a successful connection. Playback never starts automatically.";
 
         public EditText Field(string hint, bool password)
         {
@@ -249,8 +248,9 @@ public sealed partial class MainActivity : Activity
         if (vod == vodLayoutApplied) return;
         vodLayoutApplied = vod;
         vodEpisodeBar.Visibility = vodStatus.Visibility = vod ? ViewStates.Visible : ViewStates.Gone;
-        // ApplySize widens the library pane, and the phone layout hides the player pane, for VOD.
-        ApplySize();
+        // ApplySize widens the library pane, and the phone layout hides the player pane, for VOD;
+        // RenderLibrary, the only caller, renders the library next.
+        ApplySize(render: false);
     }
 
     void RenderVodGrid(IReadOnlyList<LibraryItem> items)
@@ -398,27 +398,38 @@ public sealed partial class MainActivity : Activity
     /// Runs one directory request under radioLoading. A newer request, leaving Radio or choosing
     /// Favourites cancels it quietly; the result is null then or on failure.
     /// </summary>
-    async Task<T?> RadioRequest<T>(Func<CancellationToken, Task<T>> request) where T : class
+    Task<T?> RadioRequest<T>(Func<CancellationToken, Task<T>> request) where T : class =>
+        SectionRequest(LibraryMode.Radio, request, failure => failure is OperationCanceledException
+            ? "The radio directory did not answer in time. Try again."
+            : "Radio directory unavailable. Check your connection and try again.");
+
+    /// <summary>
+    /// Runs one request of the Radio or Podcasts section under that section's loading token
+    /// (radioLoading or podcastLoading), cancelling the one before it, with a 30-second deadline.
+    /// A cancelled request, or one that ends after the section was left, comes back null quietly; a
+    /// failure comes back null with failed's message in the status.
+    /// </summary>
+    async Task<T?> SectionRequest<T>(LibraryMode section, Func<CancellationToken, Task<T>> request, Func<Exception, string> failed) where T : class
     {
-        radioLoading?.Cancel();
-        var operation = radioLoading = new CancellationTokenSource();
+        var operation = new CancellationTokenSource();
+        if (section == LibraryMode.Radio) { radioLoading?.Cancel(); radioLoading = operation; }
+        else { podcastLoading?.Cancel(); podcastLoading = operation; }
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(operation.Token);
         deadline.CancelAfter(TimeSpan.FromSeconds(30));
         try
         {
             var result = await request(deadline.Token);
-            return destroyed || operation.IsCancellationRequested || mode != LibraryMode.Radio ? null : result;
+            return destroyed || operation.IsCancellationRequested || mode != section ? null : result;
         }
         catch (Exception failure)
         {
-            if (!destroyed && !operation.IsCancellationRequested && mode == LibraryMode.Radio)
-                status.Text = failure is OperationCanceledException ? "The radio directory did not answer in time. Try again."
-                    : "Radio directory unavailable. Check your connection and try again.";
+            if (!destroyed && !operation.IsCancellationRequested && mode == section) status.Text = failed(failure);
             return null;
         }
         finally
         {
             if (radioLoading == operation) radioLoading = null;
+            if (podcastLoading == operation) podcastLoading = null;
             operation.Dispose();
         }
     }
@@ -483,8 +494,7 @@ public sealed partial class MainActivity : Activity
         if (!canSavePodcastFollows) status.Text = "Followed shows could not be read; they have been left untouched. Changes this session will not be saved.";
         // A show, search or downloads list from an earlier visit stays as it was.
         if (podcastShow is not null || showingPodcastDownloads || podcastResults.Count > 0 || podcastFollows.Count == 0) return;
-        podcastResults = [.. podcastFollows];
-        podcastFollowsView = true;
+        podcastResults = podcastFollows;
         ResetPodcastList();
     }
 
@@ -569,7 +579,6 @@ public sealed partial class MainActivity : Activity
         podcastShow = null;
         showingPodcastDownloads = false;
         podcastResults = found;
-        podcastFollowsView = false;
         // The typed text went to the directory, so it must not filter the shows it found.
         ResetPodcastList();
         status.Text = found.Count == 0 ? $"No shows with HTTPS feeds found for “{term}”."
@@ -580,31 +589,11 @@ public sealed partial class MainActivity : Activity
     /// Runs one feed or directory request under podcastLoading. A newer request, Back to shows,
     /// Following or leaving Podcasts cancels it quietly; the result is null then or on failure.
     /// </summary>
-    async Task<T?> PodcastRequest<T>(Func<CancellationToken, Task<T>> request) where T : class
-    {
-        podcastLoading?.Cancel();
-        var operation = podcastLoading = new CancellationTokenSource();
-        using var deadline = CancellationTokenSource.CreateLinkedTokenSource(operation.Token);
-        deadline.CancelAfter(TimeSpan.FromSeconds(30));
-        try
-        {
-            var result = await request(deadline.Token);
-            return destroyed || operation.IsCancellationRequested || mode != LibraryMode.Podcasts ? null : result;
-        }
-        catch (Exception failure)
-        {
-            if (!destroyed && !operation.IsCancellationRequested && mode == LibraryMode.Podcasts)
-                status.Text = failure is OperationCanceledException ? "The podcast service did not answer in time. Try again."
-                    : failure is InvalidDataException ? "This feed could not be read. It may not be a podcast feed, or it is too large."
-                    : "Podcasts unavailable. Check your connection and try again.";
-            return null;
-        }
-        finally
-        {
-            if (podcastLoading == operation) podcastLoading = null;
-            operation.Dispose();
-        }
-    }
+    Task<T?> PodcastRequest<T>(Func<CancellationToken, Task<T>> request) where T : class =>
+        SectionRequest(LibraryMode.Podcasts, request, failure => failure is OperationCanceledException
+            ? "The podcast service did not answer in time. Try again."
+            : failure is InvalidDataException ? "This feed could not be read. It may not be a podcast feed, or it is too large."
+            : "Podcasts unavailable. Check your connection and try again.");
 
     void ResetPodcastList()
     {
@@ -641,7 +630,7 @@ public sealed partial class MainActivity : Activity
         if (follow) podcastFollows.Add(show);
         status.Text = follow ? $"Following {show.Title}." : $"Unfollowed {show.Title}.";
         SaveJson(PodcastFollowsPath, podcastFollows, canSavePodcastFollows, "followed shows");
-        if (podcastFollowsView) { podcastResults = [.. podcastFollows]; RenderLibrary(); }
+        if (podcastResults == podcastFollows) RenderLibrary();
     }
 
     /// <summary>

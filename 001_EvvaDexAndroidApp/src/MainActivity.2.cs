@@ -58,13 +58,12 @@ public sealed partial class MainActivity : Activity
         root.AddView(header);
 
         navigation = Row();
-        foreach (var item in new (string, LibraryMode?)[] { ("Media Player", LibraryMode.Media), ("Books", null), ("Karaoke", LibraryMode.Karaoke), ("StreamStage", LibraryMode.Iptv), ("Radio", LibraryMode.Radio), ("Podcasts", LibraryMode.Podcasts), ("Jukebox", LibraryMode.Jukebox) })
+        foreach (var section in Sections)
         {
-            var target = item.Item2;
-            // The "Books" entry carries no mode: it opens books instead of switching mode. The
-            // order is that of the section lists (see SectionIndex), which the selection highlight
-            // in SelectMode relies on.
-            var button = Button(item.Item1, () => { if (target is { } section) SelectMode(section); else OpenBooks(); });
+            // Each button's index in the row is its section index, which ChooseSection and the
+            // selection highlight in SelectMode rely on.
+            var index = navigation.ChildCount;
+            var button = Button(section, () => ChooseSection(index));
             navigation.AddView(button, new LinearLayout.LayoutParams(0, Dp(52), 1) { RightMargin = Dp(6), TopMargin = Dp(12), BottomMargin = Dp(12) });
         }
         root.AddView(navigation);
@@ -286,8 +285,7 @@ public sealed partial class MainActivity : Activity
             next == LibraryMode.Karaoke ? "Search karaoke songs" :
             next == LibraryMode.Podcasts ? "Podcast name or topic" :
             next == LibraryMode.Radio ? "Station name or genre" : "Search music and video";
-        // The highlight matches a navigation child's index to the mode's section index. The button
-        // order in OnCreate must therefore keep matching the section lists.
+        // The highlight matches a navigation child's index to the mode's section index.
         for (var index = 0; index < navigation.ChildCount; index++) navigation.GetChildAt(index)!.Selected = index == SectionIndex(next);
         search.Text = "";
         status.Text = next == LibraryMode.Iptv

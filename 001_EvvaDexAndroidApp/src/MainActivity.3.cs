@@ -519,7 +519,7 @@ public sealed partial class MainActivity : Activity
         login.remember = new CheckBox(this) { Text = "Remember and reconnect this provider on startup (encrypted)" };
         login.remember.SetTextColor(Color.White);
         login.form.AddView(login.remember);
-        login.feedback = Label("Details are saved only after a successful connection. Playback never starts automatically.", 14f, muted);
+        login.feedback = Label(ProviderLoginForm.Hint, 14f, muted);
         login.form.AddView(login.feedback);
 
         try

@@ -439,10 +439,11 @@ public sealed partial class MainActivity : Activity
         else if (this.mode == LibraryMode.Jukebox && this.cabinetHost is null && !this.IsShortPhoneLayout) this.EnterJukeboxCabinet();
         this.ApplySize(); this.RenderLibrary();
     }
-    private void ApplySize()
+    /// <summary>Lays out for the screen size; render is false when the caller renders the library itself.</summary>
+    private void ApplySize(bool render = true)
     {
         this.ApplyPhoneLayout();
-        if (this.cabinetHost is not null) { this.SizeJukeboxCabinet(); this.RenderLibrary(); return; }
+        if (this.cabinetHost is not null) { this.SizeJukeboxCabinet(); if (render) this.RenderLibrary(); return; }
         if (this.IsPhoneLayout) { this.UpdateLiveCategories(); return; }
         // Under 700dp wide the library and player are stacked, each getting the full width and a
         // weighted share of the height; wider screens place them side by side.
@@ -451,9 +452,9 @@ public sealed partial class MainActivity : Activity
         var p = new LinearLayout.LayoutParams(narrow ? -1 : 0, narrow ? 0 : -1, 1) { RightMargin = narrow ? 0 : Dp(12), BottomMargin = narrow ? Dp(8) : 0 };
         this.libraryPane.LayoutParameters = p;
         this.workspace.GetChildAt(1)!.LayoutParameters = new LinearLayout.LayoutParams(narrow ? -1 : 0, narrow ? 0 : -1, 1.35f);
-        if (this.IsVodBrowser) { this.libraryPane.LayoutParameters = new LinearLayout.LayoutParams(-1, -1); this.RenderLibrary(); }
+        if (this.IsVodBrowser) { this.libraryPane.LayoutParameters = new LinearLayout.LayoutParams(-1, -1); if (render) this.RenderLibrary(); }
         this.UpdateLiveCategories();
-        if (this.mode == LibraryMode.Jukebox) this.RenderLibrary();
+        if (render && this.mode == LibraryMode.Jukebox) this.RenderLibrary();
     }
     /// <summary>
     /// Rounds to the nearest pixel: 12dp at density 2.625 is 31.5 plus 0.5, which gives 32.
@@ -517,7 +518,7 @@ public sealed partial class MainActivity : Activity
         {
             Add("Discover", this.ChoosePodcastDiscovery);
             Add("Search", () => this.SearchPodcasts());
-            Add("Following", () => { this.podcastLoading?.Cancel(); this.showingPodcastDownloads = false; this.podcastShow = null; this.podcastResults = [.. this.podcastFollows]; this.podcastFollowsView = true; this.ResetPodcastList(); });
+            Add("Following", () => { this.podcastLoading?.Cancel(); this.showingPodcastDownloads = false; this.podcastShow = null; this.podcastResults = this.podcastFollows; this.ResetPodcastList(); });
             Add("Downloads", this.ShowPodcastDownloads);
             return;
         }

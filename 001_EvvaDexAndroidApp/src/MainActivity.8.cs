@@ -62,12 +62,13 @@ public sealed partial class MainActivity : Activity
     void ChooseAppSection()
     {
         new AAlertDialog.Builder(this).SetTitle("EvvaDex").SetItems(
-            new[] { "Media Player", "Books", "Karaoke", "StreamStage", "Radio", "Podcasts", "Jukebox" },
-            (_, e) => ChooseSection(e.Which))
+            Sections, (_, e) => ChooseSection(e.Which))
             .SetNegativeButton("Close", (_, _) => { }).Show();
     }
-    // In the section lists Books stands at 1, the value of LibraryMode.Jukebox, and Jukebox comes
-    // last; every other section's index is its LibraryMode value.
+    // The sections of the navigation row and both section lists. Books stands at 1, the value of
+    // LibraryMode.Jukebox, and Jukebox comes last; every other section's index is its LibraryMode
+    // value.
+    static readonly string[] Sections = ["Media Player", "Books", "Karaoke", "StreamStage", "Radio", "Podcasts", "Jukebox"];
     const int JukeboxSection = 6;
     static int SectionIndex(LibraryMode mode) => mode == LibraryMode.Jukebox ? JukeboxSection : (int)mode;
     void ChooseSection(int index)
@@ -210,9 +211,8 @@ public sealed partial class MainActivity : Activity
         phoneHeader = Row(); phoneHeader.SetGravity(GravityFlags.CenterVertical);
         var logo = new ImageView(this); logo.SetImageResource(Resource.Drawable.logo); logo.Clickable = true; logo.ContentDescription = "Choose EvvaDex section"; logo.Click += (_, _) => ChooseAppSection(); phoneHeader.AddView(logo, new LinearLayout.LayoutParams(Dp(36), Dp(36)) { RightMargin = Dp(10) });
         var title = Label("EvvaDex", 22, AColor.White); title.SetSingleLine(true);
-        // Same section list and index-to-mode mapping as ChooseAppSection; both must change
-        // together.
-        title.Clickable = true; title.ContentDescription = "Choose EvvaDex section"; title.Click += (_, _) => new AAlertDialog.Builder(this).SetTitle("Choose section").SetItems(new[] { "Media Player", "Books", "Karaoke", "StreamStage", "Radio", "Podcasts", "Jukebox" }, (_, e) => ChooseSection(e.Which)).SetNegativeButton("Close", (_, _) => { }).Show();
+        // Same section list and index-to-mode mapping as ChooseAppSection.
+        title.Clickable = true; title.ContentDescription = "Choose EvvaDex section"; title.Click += (_, _) => new AAlertDialog.Builder(this).SetTitle("Choose section").SetItems(Sections, (_, e) => ChooseSection(e.Which)).SetNegativeButton("Close", (_, _) => { }).Show();
         phoneHeader.AddView(title, new LinearLayout.LayoutParams(0, Dp(48), 1));
         // Menu indices depend on the array order; "Licence" (case 3) can only be chosen when the
         // licence runtime is required, because it is absent from the shorter list.
