@@ -47,12 +47,7 @@ void Act(string line)
 static bool Named(string? label, string typed) => typed.Length > 0 && label?.StartsWith(typed, StringComparison.OrdinalIgnoreCase) == true;
 
 T? Find<T>(Func<T, bool> match) where T : View =>
-    device.Dialogs.Reverse().Select(d => d.ContentView).Append(device.Top?.ContentFrame).SelectMany(Visible).OfType<T>().FirstOrDefault(match);
-
-static IEnumerable<View> Visible(View? view) =>
-    view is null || view.Visibility != ViewStates.Visible ? []
-    : view is ViewGroup group ? Enumerable.Range(0, group.ChildCount).SelectMany(i => Visible(group.GetChildAt(i))).Prepend(view)
-    : [view];
+    device.Dialogs.Reverse().Select(d => d.ContentView).Append(device.Top?.ContentFrame).SelectMany(Device.Shown).OfType<T>().FirstOrDefault(match);
 
 void Print()
 {
@@ -73,7 +68,7 @@ void Print()
 
 static void Show(View? root)
 {
-    foreach (var view in Visible(root))
+    foreach (var view in Device.Shown(root))
     {
         var off = view.Enabled ? "" : " (off)";
         if (view is CheckBox box) Console.WriteLine($"[{(box.Checked ? "x" : " ")}] {box.Text}{off}");

@@ -1,6 +1,6 @@
 // Stand-in for the Android host: the device a host program drives. It holds the device folder,
 // the activity stack (a ClearTop start returns to an activity of that class already in it), open
-// dialogs, running services and notifications, and answers pickers.
+// dialogs, running services and notifications, answers pickers and tells which views are shown.
 using Android.App;
 using Android.Content;
 using Android.OS;
@@ -124,6 +124,12 @@ public sealed class Device
     }, 0, null);
 
     internal void Notify(int id, Notification? notification) { if (notification is null) notifications.Remove(id); else notifications[id] = notification; }
+
+    /// <summary>The view and every view under it that is shown, inside shown parents: what is on screen.</summary>
+    public static IEnumerable<Android.Views.View> Shown(Android.Views.View? view) =>
+        view is null || view.Visibility != Android.Views.ViewStates.Visible ? []
+        : view is Android.Views.ViewGroup group ? Enumerable.Range(0, group.ChildCount).SelectMany(i => Shown(group.GetChildAt(i))).Prepend(view)
+        : [view];
 
     /// <summary>The content address of a document the host placed under the device folder's documents folder.</summary>
     public static Android.Net.Uri Document(string relativePath) => Android.Provider.DocumentsContract.Address("document", relativePath);

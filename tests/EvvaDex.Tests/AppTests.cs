@@ -36,10 +36,8 @@ public sealed class AppTests : IDisposable
         Runtime.GetField("current", Hidden)!.SetValue(null, null);
     }
 
-    public void Dispose()
-    {
-        foreach (var activity in Device.Activities.Reverse().ToArray()) Device.Run(activity.Finish);
-    }
+    public void Dispose() =>
+        Device.Run(() => { foreach (var activity in Device.Activities.Reverse().ToArray()) activity.Finish(); });
 
     /// <summary>
     /// Puts a licence key the test made, and an issuer that signs trials with it, behind the app's
@@ -63,14 +61,10 @@ public sealed class AppTests : IDisposable
         return screen;
     }
 
-    // The views on screen: those shown, inside shown parents.
-    static IEnumerable<View> Views(View? view) => view is null || view.Visibility != ViewStates.Visible ? []
-        : view is ViewGroup group ? Enumerable.Range(0, group.ChildCount).SelectMany(i => Views(group.GetChildAt(i))).Prepend(view)
-        : [view];
     static T Find<T>(Activity screen, string text) where T : TextView =>
-        Views(screen.ContentFrame).OfType<T>().Single(v => v.Text!.StartsWith(text) || v.Hint == text);
+        Device.Shown(screen.ContentFrame).OfType<T>().Single(v => v.Text!.StartsWith(text) || v.Hint == text);
     // The licence message is the third plain text on the screen, after the title and the introduction.
-    static string Message(Activity screen) => Views(screen.ContentFrame).OfType<TextView>()
+    static string Message(Activity screen) => Device.Shown(screen.ContentFrame).OfType<TextView>()
         .Where(v => v is not Button and not EditText).ElementAt(2).Text!;
     void Tap(View button) => Device.Run(() => button.PerformClick());
 
@@ -137,7 +131,7 @@ public sealed class AppTests : IDisposable
         var previous = Find<Button>(notices, "Previous");
         var next = Find<Button>(notices, "Next");
         var position = Find<TextView>(notices, "Page ");
-        TextView Page() => Views(notices.ContentFrame).OfType<TextView>().Single(v => v.Text!.StartsWith("nnn"));
+        TextView Page() => Device.Shown(notices.ContentFrame).OfType<TextView>().Single(v => v.Text!.StartsWith("nnn"));
 
         Assert.Equal("Page 1 of 3", position.Text);
         Assert.False(previous.Enabled);
@@ -177,12 +171,16 @@ public sealed class AppTests : IDisposable
         var main = (MainActivity)Device.Top!;
         Device.Picker = _ => new Intent { Data = global::Android.Net.Uri.Parse("content://com.android.externalstorage.documents/tree/Music") };
         Tap(Find<Button>(main, "＋ Add folder"));
-        Tap(Views(main.ContentFrame).First(v => v.Clickable && v is not Button && Views(v).OfType<TextView>().Any(t => t.Text!.EndsWith("Music"))));
+        Tap(Row(main, label => label.EndsWith("Music")));
         Assert.True(Device.PumpUntil(() => Texts(main).Any(t => t!.StartsWith($"{songs.Length} media files"))));
         return main;
     }
 
-    static List<string?> Texts(Activity screen) => Views(screen.ContentFrame).OfType<TextView>().Select(t => t.Text).ToList();
+    // A clickable row or card (not a button) holding a label that matches.
+    static View Row(Activity screen, Func<string, bool> label) => Device.Shown(screen.ContentFrame)
+        .First(v => v.Clickable && v is not Button && Device.Shown(v).OfType<TextView>().Any(t => label(t.Text!)));
+
+    static List<string?> Texts(Activity screen) => Device.Shown(screen.ContentFrame).OfType<TextView>().Select(t => t.Text).ToList();
 
     /// <summary>An MP3 file that holds only an ID3v2.3 tag with these text frames.</summary>
     static byte[] Tagged(params (string Id, string Text)[] frames)
@@ -206,7 +204,7 @@ public sealed class AppTests : IDisposable
     public void PlayPauseAfterStopPlaysAndSaysSoAgain()
     {
         var main = MainScreenOnTrialWithFolder(("First song.mp3", []));
-        Tap(Views(main.ContentFrame).First(v => v.Clickable && v is not Button && Views(v).OfType<TextView>().Any(t => t.Text == "First song.mp3")));
+        Tap(Row(main, label => label == "First song.mp3"));
         Assert.True(Device.PumpUntil(() => Texts(main).Contains("Playing • 0 queued")));
 
         Tap(Find<Button>(main, "Stop"));
