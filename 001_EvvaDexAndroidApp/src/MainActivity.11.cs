@@ -148,6 +148,8 @@ public sealed partial class MainActivity : Activity
         {
             closed = true;
             attempt?.Cancel();
+            // Opening the form cancelled the guide, so rows left with no page are drawn again, as OnStart does.
+            if (activity.channelGuidePage is null && activity.channelGuideRows.Count > 0) activity.RenderLibrary();
         }
 
         public void ForgetClicked(object? s, EventArgs e)

@@ -120,7 +120,8 @@ public class AlertDialog : Java.Lang.Object
     {
         if (!IsShowing) return;
         IsShowing = false; Device.Current.Showing(this, false);
-        DismissEvent?.Invoke(this, EventArgs.Empty);
+        // As on Android, the dismiss listener runs as a message posted to the main looper.
+        global::Android.OS.Looper.MainLooper.Enqueue(() => DismissEvent?.Invoke(this, EventArgs.Empty), 0, null);
     }
     public void Cancel() => Dismiss();
     /// <summary>Taps the list item at which; a plain list closes the dialog, a single-choice list keeps it.</summary>

@@ -298,7 +298,7 @@ public sealed class MediaTests : IDisposable
     [
         ("OEBPS/cover.xhtml", """<html><head><title>Tale</title></head><body><img src="p.png"/></body></html>"""),
         ("OEBPS/Text/two.xhtml", """<?xml version="1.0"?><!DOCTYPE html><html><head><title>Tale</title><style>p{}</style></head><body><h2>The <i>Start</i></h2><p>Once   upon	a time&nbsp;&amp; more.</p><script>alert(1)</script><p>Line one<br/>line two</p></body></html>"""),
-        ("OEBPS/Text/ch 1.xhtml", """<html><head><title>Ending</title></head><body><div>The end.</div><table><tr><td>one</td><td>two</td></tr></table></body></html>"""),
+        ("OEBPS/Text/ch 1.xhtml", """<html><head><title>Ending</title></head><body><script src="a.js"/><div>The end.</div><table><tr><td>one</td><td>two</td></tr></table><script>done()</script></body></html>"""),
     ];
 
     [Fact]

@@ -16,7 +16,7 @@ public sealed record EpubBook(string Title, string Author, IReadOnlyList<BookCha
     /// <summary>The largest EPUB file, and the most bytes unpacked from one.</summary>
     public const int MaximumBytes = 40_000_000;
 
-    static readonly Regex Hidden = new(@"<(head|script|style)\b.*?</\1\s*>|<!--.*?-->", RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.Compiled);
+    static readonly Regex Hidden = new(@"<(head|script|style)\b(?:[^>]*/>|.*?</\1\s*>)|<!--.*?-->", RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.Compiled);
     static readonly Regex Break = new(@"<br\b[^>]*>|</?(p|div|h[1-6]|li|tr|t[dh]|blockquote|section|article|pre|hr|table|ul|ol|dt|dd)\b[^>]*>", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     static readonly Regex Heading = new(@"<h([1-3])\b[^>]*>(?<text>.*?)</h\1\s*>", RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.Compiled);
     static readonly Regex TitleTag = new(@"<title\b[^>]*>(?<text>.*?)</title\s*>", RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.Compiled);
