@@ -23,10 +23,11 @@ sealed class GlossSurfaceDrawable(global::Android.Graphics.Color left, global::A
             Bounds.Right - inset, Bounds.Bottom - inset);
         var radius = backdrop ? 0 : 5 * density;
         // Selected faces are brightened by 10 percent and plain ones dimmed to 82 percent; a
-        // channel of 240 selected becomes 264, which Argb is relied on to accept.
+        // channel of 240 selected would become 264, so each channel is held at 255.
         var strength = backdrop ? 1 : selected ? 1.1f : .82f;
         global::Android.Graphics.Color Tone(global::Android.Graphics.Color color) => global::Android.Graphics.Color.Argb(
-            opacity, (int)(color.R * strength), (int)(color.G * strength), (int)(color.B * strength));
+            opacity, Math.Min(255, (int)(color.R * strength)), Math.Min(255, (int)(color.G * strength)),
+            Math.Min(255, (int)(color.B * strength)));
         using var lower = new global::Android.Graphics.LinearGradient(area.Left, area.Top, area.Right, area.Bottom,
             Tone(left), Tone(right), global::Android.Graphics.Shader.TileMode.Clamp);
         paint.SetShader(lower);

@@ -38,7 +38,7 @@ public sealed partial class MainActivity : Activity
     readonly List<(View, ViewGroup, int, ViewGroup.LayoutParams)> cabinetSlots = [];
     readonly List<ViewGroup.LayoutParams> cabinetNavigationLayouts = [];
     readonly Dictionary<Button, (Drawable, ColorStateList)> cabinetButtonStyles = [];
-    string cabinetQueueIdentity = "";
+    string? cabinetQueueIdentity = "";
     readonly List<KaraokeSong> karaokeSongs = [];
     readonly List<SingerRequest> rotation = [];
     bool canSaveKaraoke = true;

@@ -182,6 +182,7 @@ public sealed partial class MainActivity : Activity
                 owner.CancelProviderReconnect();
                 owner.CancelIptvBrowse(true);
                 owner.loading?.Cancel();
+                owner.loading = null;
                 owner.provider?.Dispose();
                 owner.provider = session; session = null;
                 owner.providerLibrary = library;

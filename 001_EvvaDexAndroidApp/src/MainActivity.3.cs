@@ -583,6 +583,7 @@ public sealed partial class MainActivity : Activity
         // Any earlier load is cancelled and the series map is rebuilt, so entries from the
         // previous section do not stay in the list.
         loading?.Cancel();
+        loading = null;
         openSeries = null;
         seriesItems.Clear();
         providerSection = section;

@@ -80,8 +80,9 @@ public sealed partial class MainActivity : Activity
         }
         catch
         {
-            // A newer load replaces this.loading, so only the operation that is still current may
-            // report failure; a superseded one stays quiet.
+            // A newer load replaces this.loading, and a section change or Disconnect clears it, so
+            // only the operation that is still current may report failure; a superseded one stays
+            // quiet.
             if (!this.destroyed && ReferenceEquals(this.loading, operation))
             {
                 this.status.Text = "Episodes unavailable. Select the series again to retry.";
@@ -115,6 +116,7 @@ public sealed partial class MainActivity : Activity
         this.RestoreIptvCompatibilityChoice();
         this.CancelIptvBrowse(true);
         this.loading?.Cancel();
+        this.loading = null;
         this.provider?.Dispose();
         this.provider = null;
         this.providerLibrary = null;

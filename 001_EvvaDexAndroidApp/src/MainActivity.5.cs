@@ -325,7 +325,7 @@ public sealed partial class MainActivity : Activity
         iptvVolume = Row();
         iptvVolume.SetGravity(GravityFlags.CenterVertical);
         iptvVolume.AddView(Label("Volume", 12, muted), new LinearLayout.LayoutParams(Dp(64), Dp(44)));
-        iptvVolumeSlider = new(this) { Max = PickMedia, Progress = PickMedia };
+        iptvVolumeSlider = new(this) { Max = 100, Progress = 100 };
         iptvVolumeSlider.ContentDescription = "IPTV playback volume";
         iptvVolumeSlider.ProgressChanged += (_, e) =>
         {

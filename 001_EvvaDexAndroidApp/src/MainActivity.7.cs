@@ -219,7 +219,7 @@ public sealed partial class MainActivity : Activity
             : width >= 900
                 ? width - 2 * Math.Clamp(width / 10, 70, 155)
                     - Math.Clamp(width / 8, 130, 170) - Math.Clamp(width / 7, 140, 190) - 90
-                : width - PickMedia;
+                : width - 2 * 18 - 90;
         // Each column needs about 135 dp, and the result is always between 1 and 6.
         return Math.Clamp(available / 135, 1, 6);
     }
@@ -255,7 +255,7 @@ public sealed partial class MainActivity : Activity
         cabinetLeft!.Background = CabinetPaper();
         cabinetRight!.Background = CabinetPaper();
         StyleCabinetButtons(cabinetLeft); StyleCabinetButtons(cabinetRight);
-        cabinetQueueIdentity = "";
+        cabinetQueueIdentity = null;
         UpdateCabinetQueue();
     }
     void StyleCabinetButtons(ViewGroup container)

@@ -54,9 +54,10 @@ public sealed partial class MainActivity : Activity
             status.Text = "Loading provider programme information…";
             // Reuses the cached guide for the same stream id within 60 seconds; TickCount64 is
             // monotonic, so clock changes do not affect the age.
-            var guide = guideChannel == channel.ProviderStreamId && Environment.TickCount64 - guideLoadedAt < 60_000 ? guideProgrammes : await provider.GuideAsync(channel, cancellation.Token);
+            var cached = guideChannel == channel.ProviderStreamId && Environment.TickCount64 - guideLoadedAt < 60_000;
+            var guide = cached ? guideProgrammes : await provider.GuideAsync(channel, cancellation.Token);
             if (destroyed || cancellation.IsCancellationRequested || this.provider != provider || mode != LibraryMode.Iptv || playGeneration != generation) return;
-            guideChannel = channel.ProviderStreamId; guideProgrammes = guide; guideLoadedAt = Environment.TickCount64;
+            if (!cached) { guideChannel = channel.ProviderStreamId; guideProgrammes = guide; guideLoadedAt = Environment.TickCount64; }
             new AlertDialog.Builder(this).SetTitle(AndroidLibrary.SafeTitle(channel.Name))!
                 .SetMessage(AndroidIptvPresentation.ProgrammeSummary(guide, DateTimeOffset.UtcNow) + "\n\nTimes use this device's time zone. Programme data is supplied by your provider.")!
                 .SetPositiveButton("Close", (_, _) => {})!.Show();
