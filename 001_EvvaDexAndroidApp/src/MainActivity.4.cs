@@ -80,9 +80,9 @@ public sealed partial class MainActivity : Activity
         }
         catch
         {
-            // A newer load replaces this.loading, and a section change or Disconnect clears it, so
-            // only the operation that is still current may report failure; a superseded one stays
-            // quiet.
+            // A newer load replaces this.loading, and a section change, a new login or Disconnect
+            // clears it, so only the operation that is still current may report failure; a
+            // superseded one stays quiet.
             if (!this.destroyed && ReferenceEquals(this.loading, operation))
             {
                 this.status.Text = "Episodes unavailable. Select the series again to retry.";
