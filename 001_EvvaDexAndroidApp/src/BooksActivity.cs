@@ -4,7 +4,6 @@ using Android.Graphics;
 using Android.OS;
 using Android.Widget;
 using Path = System.IO.Path;
-using System.IO;
 using Android.Views;
 using Android.Provider;
 using System.Security.Cryptography;

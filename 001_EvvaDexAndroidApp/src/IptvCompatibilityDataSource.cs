@@ -32,7 +32,7 @@ public sealed class IptvCompatibilityDataSource(CancellationToken session)
             session.ThrowIfCancellationRequested();
             if (spec is null) throw new InvalidOperationException();
             TransferInitializing(spec);
-            transport = new((HttpMessageHandler?)null);
+            transport = new();
             transport.OpenAsync(new(spec.Uri.ToString()!), spec.Position, spec.Length,
                 session).GetAwaiter().GetResult();
             // A negative length means unbounded; Read then passes the caller's length through

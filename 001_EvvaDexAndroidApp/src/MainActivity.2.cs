@@ -1,14 +1,10 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using Android.App;
-using Android.Content;
 using Android.Content.PM;
 using Android.OS;
-using Android.Graphics;
 using Android.Graphics.Drawables;
 using Android.Media.Session;
-using Android.Provider;
 using Android.Views;
 using Android.Widget;
 using Android.Window;
@@ -16,7 +12,6 @@ using AndroidX.Media3.Common;
 using AndroidX.Media3.ExoPlayer;
 using AndroidX.Media3.UI;
 using EvvaDex.Android.Foundation;
-using EvvaDex.Infrastructure;
 
 namespace EvvaDex.AndroidApp;
 

@@ -1,17 +1,14 @@
 using Android.App;
 using Android.Content;
 using Android.Graphics.Drawables;
-using Android.Net;
 using Android.Provider;
 using Android.Text;
 using Android.Views;
 using Android.Widget;
 using AndroidX.Media3.Common;
-using AndroidX.Media3.DataSource;
 using AndroidX.Media3.ExoPlayer;
 using AndroidX.Media3.ExoPlayer.Source;
 using EvvaDex.Android.Foundation;
-using EvvaDex.Infrastructure;
 using Uri = global::Android.Net.Uri;
 
 namespace EvvaDex.AndroidApp;

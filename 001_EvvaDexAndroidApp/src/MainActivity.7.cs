@@ -1,20 +1,15 @@
-using System.Linq;
 using Android;
 using Android.App;
-using Android.Content;
 using Android.Content.PM;
 using Android.Content.Res;
 using Android.Graphics;
 using Android.Graphics.Drawables;
-using Android.Media;
 using Android.OS;
 using Android.Text;
 using Android.Views;
 using Android.Widget;
-using AndroidX.Media3.Common;
 using AndroidX.Media3.ExoPlayer;
 using EvvaDex.Android.Foundation;
-using PlayerView = AndroidX.Media3.UI.PlayerView;
 
 namespace EvvaDex.AndroidApp;
 

@@ -1,19 +1,15 @@
 using Android.App;
 using Android.Content;
-using Android.Content.PM;
 using Android.Content.Res;
 using Android.Graphics.Drawables;
-using Android.Media;
 using Android.OS;
 using Android.Text;
 using Android.Views;
 using Android.Widget;
 using EvvaDex.Android.Foundation;
-using EvvaDex.Core;
 using System.Text.Json;
 using AAlertDialog = Android.App.AlertDialog;
 using AColor = Android.Graphics.Color;
-using System.Collections.Generic;
 
 namespace EvvaDex.AndroidApp;
 

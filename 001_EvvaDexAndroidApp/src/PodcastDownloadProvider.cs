@@ -3,7 +3,6 @@ using Android.Database;
 using Android.OS;
 using AndroidUri = Android.Net.Uri;
 using EvvaDex.Android.Foundation;
-using EvvaDex.Infrastructure;
 
 namespace EvvaDex.AndroidApp;
 
@@ -28,7 +27,7 @@ public sealed class PodcastDownloadProvider : ContentProvider
         try
         {
             // No HTTP client is passed, so this instance only resolves existing downloads.
-            using var downloads = new AndroidPodcastDownloads(Root(Context!), (PodcastHttp?)null, 512L * 1024 * 1024, 2L * 1024 * 1024 * 1024);
+            using var downloads = new AndroidPodcastDownloads(Root(Context!), null, 512L * 1024 * 1024, 2L * 1024 * 1024 * 1024);
             return ParcelFileDescriptor.Open(new Java.IO.File(downloads.PlaybackPath(uri.LastPathSegment)), ParcelFileMode.ReadOnly);
         }
         catch

@@ -1,6 +1,4 @@
-using System.Linq;
 using System.Text;
-using Android.App;
 using Android.Content;
 using Android.OS;
 using Android.Views;

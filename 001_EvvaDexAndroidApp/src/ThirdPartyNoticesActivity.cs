@@ -1,9 +1,7 @@
 using Android.App;
-using Android.Content;
 using Android.OS;
 using Android.Views;
 using Android.Widget;
-using EvvaDex.Android;
 
 namespace EvvaDex.AndroidApp;
 
