@@ -150,11 +150,11 @@ public sealed class BooksActivity : Activity
         // Text books are limited to 4,000,000 bytes. The decoder throws on invalid UTF-8, and the
         // caller turns that into an import error.
         if (new FileInfo(path).Length > 4_000_000) throw new InvalidDataException();
-        string text2 = File.ReadAllText(path, new System.Text.UTF8Encoding(false, true));
+        string contents = File.ReadAllText(path, new System.Text.UTF8Encoding(false, true));
         // The title is the first non-blank line, trimmed and cut to 80 characters; it falls back
         // to "Text book" only when every line is blank.
-        string title = text2.Split('\n').FirstOrDefault(l => !string.IsNullOrWhiteSpace(l))?.Trim() ?? "Text book";
-        return new EpubBook(title[..Math.Min(title.Length, 80)], "", [new BookChapter("Text", text2)]);
+        string title = contents.Split('\n').FirstOrDefault(l => !string.IsNullOrWhiteSpace(l))?.Trim() ?? "Text book";
+        return new EpubBook(title[..Math.Min(title.Length, 80)], "", [new BookChapter("Text", contents)]);
     }
     async Task Open(string path)
     {

@@ -35,9 +35,9 @@ public sealed partial class MainActivity : Activity
     bool canSaveLibrary = true;
     bool showAlbums = true;
     static readonly string[] JukeboxFinishes = ["Classic", "Neon", "Walnut"];
-    readonly List<(View, ViewGroup, int, ViewGroup.LayoutParams)> cabinetSlots = [];
+    readonly List<(View View, ViewGroup Parent, int Index, ViewGroup.LayoutParams Layout)> cabinetSlots = [];
     readonly List<ViewGroup.LayoutParams> cabinetNavigationLayouts = [];
-    readonly Dictionary<Button, (Drawable, ColorStateList)> cabinetButtonStyles = [];
+    readonly Dictionary<Button, (Drawable Background, ColorStateList TextColors)> cabinetButtonStyles = [];
     string? cabinetQueueIdentity = "";
     readonly List<KaraokeSong> karaokeSongs = [];
     readonly List<SingerRequest> rotation = [];

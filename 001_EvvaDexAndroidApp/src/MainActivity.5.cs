@@ -435,13 +435,13 @@ public sealed partial class MainActivity : Activity
         }
         // Matches the playing item to a live channel by stream URI. Guide text comes only from an
         // unexpired cache entry, checked against TickCount64.
-        var programme = providerLibrary?.Live.Channels.FirstOrDefault(channel =>
+        var playingChannel = providerLibrary?.Live.Channels.FirstOrDefault(channel =>
             channel.Stream.AbsoluteUri == current?.Location);
-        iptvProgramme!.Text = programme?.ProviderStreamId is { } streamId
+        iptvProgramme!.Text = playingChannel?.ProviderStreamId is { } streamId
             && channelGuideCache.TryGet(streamId, System.Environment.TickCount64,
                 out var cachedProgrammes)
             ? AndroidChannelGuideCache.Summary(cachedProgrammes, DateTimeOffset.UtcNow)
-            : programme is not null
+            : playingChannel is not null
                 ? "Programme information unavailable"
                 : "Select a live channel for Now / Next";
         iptvProgramme.Visibility = providerSection == "Live TV" && !PhoneCompactPlayer

@@ -131,10 +131,10 @@ public sealed partial class MainActivity : Activity
         if (cabinetHost is null) return;
         // Restores each button's own background and text colours, which StyleCabinetButtons stored
         // before the first restyle.
-        foreach (KeyValuePair<Button, (Drawable, ColorStateList)> style in cabinetButtonStyles)
+        foreach (KeyValuePair<Button, (Drawable Background, ColorStateList TextColors)> style in cabinetButtonStyles)
         {
-            style.Key.Background = style.Value.Item1;
-            style.Key.SetTextColor(style.Value.Item2);
+            style.Key.Background = style.Value.Background;
+            style.Key.SetTextColor(style.Value.TextColors);
         }
         cabinetButtonStyles.Clear();
         for (int i = 0; i < cabinetNavigationLayouts.Count; i++) navigation.GetChildAt(i)!.LayoutParameters = cabinetNavigationLayouts[i];
@@ -143,10 +143,10 @@ public sealed partial class MainActivity : Activity
         // each saved index refers to the parent's children as they were when that move happened.
         foreach (var slot in cabinetSlots.AsEnumerable().Reverse())
         {
-            ((ViewGroup)slot.Item1.Parent!).RemoveView(slot.Item1);
+            ((ViewGroup)slot.View.Parent!).RemoveView(slot.View);
             // The saved index is clamped to the current child count, so a parent that has fewer
             // children now still accepts the view.
-            slot.Item2.AddView(slot.Item1, Math.Min(slot.Item3, slot.Item2.ChildCount), slot.Item4);
+            slot.Parent.AddView(slot.View, Math.Min(slot.Index, slot.Parent.ChildCount), slot.Layout);
         }
         cabinetSlots.Clear();
         root.RemoveView(cabinetHost);
@@ -167,11 +167,10 @@ public sealed partial class MainActivity : Activity
         int cabinetMargin = wide ? Math.Clamp(width / 10, 70, 155) : 18;
         cabinetContent.LayoutParameters = new FrameLayout.LayoutParams(-1, -1) { LeftMargin = Dp(phone ? 2 : cabinetMargin), RightMargin = Dp(phone ? 2 : cabinetMargin), TopMargin = Dp(phone ? 28 : Math.Clamp(height / 6, 50, 130)), BottomMargin = Dp(4) };
         // Child 1 of cabinetTop is taken as the brand row, with child 0 being the moved navigation
-        // scroll. Its children 0 and 1 are the mark and title, even though the local names say
-        // otherwise.
+        // scroll. Its children 0 and 1 are the mark and title.
         LinearLayout top = (LinearLayout)cabinetTop.GetChildAt(1)!;
-        View previousTopics = top.GetChildAt(0)!, addMusic = top.GetChildAt(1)!;
-        previousTopics.Visibility = addMusic.Visibility = phone ? ViewStates.Gone : ViewStates.Visible;
+        View mark = top.GetChildAt(0)!, title = top.GetChildAt(1)!;
+        mark.Visibility = title.Visibility = phone ? ViewStates.Gone : ViewStates.Visible;
         // From index 2 onward are the Browse, Queue and Skins buttons. On phones they share the
         // row equally, and elsewhere each has a fixed 88 dp width.
         for (int i = 2; i < top.ChildCount; i++) top.GetChildAt(i)!.LayoutParameters = phone ? new LinearLayout.LayoutParams(0, Dp(48), 1) : new LinearLayout.LayoutParams(Dp(88), Dp(44));
