@@ -8,7 +8,7 @@ public class ResourceConstant
         public const int ic_launcher = 0x7f050055;
         public const int evvadex_mark = 0x7f050056;
         public const int wood = 0x7f050057;
-        // 2131034200, the thumbnail id MainActivity.3.cs writes as a literal.
+        // 2131034200, the library rows' thumbnail.
         public const int logo = 0x7f050058;
     }
 

@@ -44,7 +44,7 @@ public sealed class LicenceActivity : Activity
         logo.SetImageResource(Resource.Drawable.ic_launcher);
         panel.AddView(logo, new LinearLayout.LayoutParams(Dp(56), Dp(56)));
         panel.AddView(Text("EvvaDex · Android", 28));
-        panel.AddView(Text("Your media. Your way.\nRelease candidate — local device testing only.", 14));
+        panel.AddView(Text(AndroidBuildIdentity.LicenceIntroduction, 14));
         message = Text("Checking this device’s saved licence…", 17);
         panel.AddView(message);
         panel.AddView(Text("One £19.99 licence covers one Windows OR Android device. An eligible existing owner can purchase an additional device licence for £9.99. No account is needed to enter an emailed licence code.", 14));

@@ -37,10 +37,10 @@ public sealed partial class MainActivity : Activity
         brand.SetImageResource(Resource.Mipmap.ic_launcher);
         header.AddView(brand, new LinearLayout.LayoutParams(Dp(48), Dp(48)));
         var titles = Column();
-        titles.AddView(Label("EvvaDex", 27, global::Android.Graphics.Color.White));
+        titles.AddView(Label(AndroidBuildIdentity.Title, 27, global::Android.Graphics.Color.White));
         titles.AddView(Label("YOUR MEDIA. YOUR WAY.", 10, accent));
         header.AddView(titles, new LinearLayout.LayoutParams(0, ViewGroup.LayoutParams.WrapContent, 1));
-        var buildLabel = Label("ANDROID • RC7", 10, muted);
+        var buildLabel = Label(AndroidBuildIdentity.Badge, 10, muted);
         buildLabel.Gravity = GravityFlags.CenterVertical;
         header.AddView(buildLabel);
         appearanceButton = Button("Appearance", ChooseAppearance);
@@ -49,7 +49,7 @@ public sealed partial class MainActivity : Activity
             LeftMargin = Dp(10)
         });
         if (AndroidLicenceRuntime.Required)
-            header.AddView(Button("Licence", () => OpenLicence(manage: true)), new LinearLayout.LayoutParams(Dp(PickMedia), Dp(44)));
+            header.AddView(Button("Licence", () => OpenLicence(manage: true)), new LinearLayout.LayoutParams(Dp(100), Dp(44)));
         root.AddView(header);
 
         navigation = Row();

@@ -127,7 +127,7 @@ public sealed partial class MainActivity : Activity
             row.ContentDescription = item.Title + ", " + item.Group + ". Select to play or browse. Hold for options.";
 
             var thumbnail = new ImageView(this);
-            thumbnail.SetImageResource(2131034200);
+            thumbnail.SetImageResource(Resource.Drawable.logo);
             thumbnail.SetScaleType(ImageView.ScaleType.FitCenter);
             var thumbnailLayout = new LinearLayout.LayoutParams(Dp(IsPhoneLayout ? 44 : 60), Dp(IsPhoneLayout ? 48 : 72));
             thumbnailLayout.RightMargin = Dp(10);

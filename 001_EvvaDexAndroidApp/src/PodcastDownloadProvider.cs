@@ -9,7 +9,7 @@ namespace EvvaDex.AndroidApp;
 [ContentProvider(new[] { Authority }, Exported = false, GrantUriPermissions = false)]
 public sealed class PodcastDownloadProvider : ContentProvider
 {
-    public const string Authority = "uk.co.evvadex.android.podcasts";
+    public const string Authority = AndroidBuildIdentity.PodcastAuthority;
 
     public static string Root(Context context) =>
         new Java.IO.File(context.NoBackupFilesDir, "podcast-downloads-v1").CanonicalPath;
