@@ -446,8 +446,7 @@ public sealed partial class MainActivity : Activity
         // weighted share of the height; wider screens place them side by side.
         bool narrow = this.Resources!.Configuration!.ScreenWidthDp < 700;
         this.workspace.Orientation = narrow ? Orientation.Vertical : Orientation.Horizontal;
-        var p = new LinearLayout.LayoutParams(narrow ? -1 : 0, narrow ? 0 : -1, 1) { RightMargin = narrow ? 0 : Dp(12), BottomMargin = narrow ? Dp(8) : 0 };
-        this.libraryPane.LayoutParameters = p;
+        this.libraryPane.LayoutParameters = new LinearLayout.LayoutParams(narrow ? -1 : 0, narrow ? 0 : -1, 1) { RightMargin = narrow ? 0 : Dp(12), BottomMargin = narrow ? Dp(8) : 0 };
         this.workspace.GetChildAt(1)!.LayoutParameters = new LinearLayout.LayoutParams(narrow ? -1 : 0, narrow ? 0 : -1, 1.35f);
         if (this.IsVodBrowser) { this.libraryPane.LayoutParameters = new LinearLayout.LayoutParams(-1, -1); if (render) this.RenderLibrary(); }
         this.UpdateLiveCategories();

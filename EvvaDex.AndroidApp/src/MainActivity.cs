@@ -8,6 +8,7 @@ using Android.Provider;
 using Android.Text;
 using Android.Views;
 using Android.Widget;
+using AndroidX.Media3.Common;
 using AndroidX.Media3.DataSource;
 using AndroidX.Media3.ExoPlayer;
 using AndroidX.Media3.UI;
@@ -220,9 +221,9 @@ public sealed partial class MainActivity : Activity
     /// </summary>
     internal bool BackgroundAudioAvailable => !destroyed && !licenceLeaving && AndroidLicenceRuntime.Allowed && current?.IsAudio == true && !karaokePlayback;
     /// <summary>
-    /// Playback state 4 is ExoPlayer's ended state, so a finished track does not count as playing.
+    /// A finished track, in the ended state, does not count as playing.
     /// </summary>
-    internal bool BackgroundAudioPlaying => (player?.PlayWhenReady ?? false) && player.PlayerError == null && player.PlaybackState != 4;
+    internal bool BackgroundAudioPlaying => (player?.PlayWhenReady ?? false) && player.PlayerError == null && player.PlaybackState != IPlayer.StateEnded;
     internal string BackgroundAudioTitle => current?.Title ?? "EvvaDex";
     internal global::Android.Media.Session.MediaSession.Token BackgroundAudioSession => mediaSession?.SessionToken;
     internal void StopBackgroundAudio() => StopPlayback();
