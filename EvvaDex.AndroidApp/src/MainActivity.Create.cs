@@ -181,7 +181,7 @@ public sealed partial class MainActivity : Activity
         workspace.AddView(playerPane, new LinearLayout.LayoutParams(0, -1, 1.35f));
 
         root.AddView(workspace, new LinearLayout.LayoutParams(-1, 0, 1));
-        BuildPremiumIptv(sourceButtons, loginRow, sectionRow, providerActions, playerPane, queueRow);
+        BuildStreamStage(sourceButtons, loginRow, sectionRow, providerActions, playerPane, queueRow);
         BuildPhoneLayout();
         BuildLibraryLanding();
         mediaNext = Button("▸▸", PlayNext);
@@ -262,7 +262,7 @@ public sealed partial class MainActivity : Activity
         // Jukebox keeps it.
         if (mode == LibraryMode.Jukebox && next != LibraryMode.Jukebox) LeaveJukeboxCabinet();
         mode = next; phoneBrowseExpanded = phonePlayerExpanded = false;
-        ApplyPremiumIptv();
+        ApplyStreamStage();
         category = null;
         providerControls.Visibility = next == LibraryMode.Iptv ? ViewStates.Visible : ViewStates.Gone;
         radioControls.Visibility = next == LibraryMode.Radio ? ViewStates.Visible : ViewStates.Gone;

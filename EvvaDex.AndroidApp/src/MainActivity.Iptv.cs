@@ -289,7 +289,7 @@ public sealed partial class MainActivity : Activity
         else player!.SetMediaItem(mediaItem);
     }
 
-    void BuildPremiumIptv(LinearLayout actions, LinearLayout connectionActions,
+    void BuildStreamStage(LinearLayout actions, LinearLayout connectionActions,
         LinearLayout tabs, LinearLayout browseActions, LinearLayout deck,
         LinearLayout queueActions)
     {
@@ -326,7 +326,7 @@ public sealed partial class MainActivity : Activity
         iptvVolumeSlider.ContentDescription = "IPTV playback volume";
         iptvVolumeSlider.ProgressChanged += (_, e) =>
         {
-            // Only user drags set the volume. Programmatic updates in UpdatePremiumIptv also raise
+            // Only user drags set the volume. Programmatic updates in UpdateStreamStage also raise
             // this event and must not feed back. Example: progress 40 gives a volume of 0.4.
             if (e.FromUser && player is not null) player.Volume = e.Progress / 100f;
         };
@@ -341,7 +341,7 @@ public sealed partial class MainActivity : Activity
             new LinearLayout.LayoutParams(-1, Dp(78)));
         BuildVodBrowser();
         BuildLiveCategories();
-        ApplyPremiumIptv();
+        ApplyStreamStage();
     }
 
     void OpenIptvSettings()
@@ -368,7 +368,7 @@ public sealed partial class MainActivity : Activity
             .Show();
     }
 
-    void ApplyPremiumIptv()
+    void ApplyStreamStage()
     {
         if (iptvToolbar is null) return;
         var active = mode == LibraryMode.Iptv;
@@ -381,12 +381,12 @@ public sealed partial class MainActivity : Activity
         // The screen is re-parented only when the mode actually changes. In IPTV it goes first in
         // the deck, and otherwise it goes just after nowPlaying. Repeating this would reorder
         // views needlessly.
-        if (active != premiumIptvApplied)
+        if (active != streamStageApplied)
         {
             iptvDeck!.RemoveView(screen);
             iptvDeck!.AddView(screen, active ? 0 : iptvDeck.IndexOfChild(nowPlaying!) + 1,
                 new LinearLayout.LayoutParams(-1, 0, 1));
-            premiumIptvApplied = active;
+            streamStageApplied = active;
         }
         libraryPane!.Background = active ? IptvSurface() : Panel();
         iptvDeck!.Background = active ? IptvSurface() : Panel();
@@ -412,10 +412,10 @@ public sealed partial class MainActivity : Activity
                 "Full screen" }[index];
             control.Background = active ? IptvSurfaceStates() : FocusBackground();
         }
-        if (active) UpdatePremiumIptv();
+        if (active) UpdateStreamStage();
     }
 
-    void UpdatePremiumIptv()
+    void UpdateStreamStage()
     {
         if (iptvToolbar is null || mode != LibraryMode.Iptv) return;
         vodStatus!.Text = status!.Text;

@@ -203,7 +203,7 @@ public sealed partial class MainActivity : Activity
         {
             return;
         }
-        this.UpdatePremiumIptv();
+        this.UpdateStreamStage();
         this.UpdateJukeboxQueue();
         this.CapturePodcastPosition(false);
         if (this.player is not null && this.current is not null)

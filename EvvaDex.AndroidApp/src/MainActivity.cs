@@ -81,7 +81,7 @@ public sealed partial class MainActivity : Activity
     TextView iptvConnection, iptvProgramme;
     View deckCaption;
     SeekBar iptvVolumeSlider;
-    bool premiumIptvApplied;
+    bool streamStageApplied;
     global::Android.Graphics.Drawables.Drawable originalCategoryBackground;
     LinearLayout jukeboxControls, jukeboxDisplay;
     FrameLayout jukeboxRecordBay;
@@ -172,7 +172,7 @@ public sealed partial class MainActivity : Activity
         RestyleControls(root);
         if (fullscreenExit != null) fullscreenExit.Background = FocusBackground();
         originalCategoryBackground = FocusBackground();
-        ApplyPremiumIptv();
+        ApplyStreamStage();
         if (iptvProgramme != null) iptvProgramme.Background = ThemeSurface();
         ApplyJukeboxFinish();
         RenderLibrary();
