@@ -1,7 +1,6 @@
 using Android.App;
 using Android.Content;
 using Android.OS;
-using Android.Views;
 using Android.Graphics.Drawables;
 using Android.Media.Session;
 

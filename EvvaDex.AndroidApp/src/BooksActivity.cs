@@ -4,8 +4,6 @@ using Android.Graphics;
 using Android.OS;
 using Android.Widget;
 using Path = System.IO.Path;
-using Android.Views;
-using Android.Provider;
 using System.Security.Cryptography;
 using EvvaDex.Android.Foundation;
 

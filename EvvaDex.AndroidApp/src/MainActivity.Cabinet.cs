@@ -1,14 +1,10 @@
-using Android;
 using Android.App;
-using Android.Content.PM;
 using Android.Content.Res;
 using Android.Graphics;
 using Android.Graphics.Drawables;
-using Android.OS;
 using Android.Text;
 using Android.Views;
 using Android.Widget;
-using AndroidX.Media3.ExoPlayer;
 using EvvaDex.Android.Foundation;
 
 namespace EvvaDex.AndroidApp;

@@ -1,9 +1,5 @@
-using System.Collections.Generic;
-using System.Linq;
 using Android.App;
-using Android.Content.PM;
 using Android.OS;
-using Android.Graphics.Drawables;
 using Android.Media.Session;
 using Android.Views;
 using Android.Widget;

@@ -1,17 +1,11 @@
-using System.Linq;
-using System.Threading.Tasks;
 using Android.Content;
 using Android.App;
 using Android.Graphics.Drawables;
 using Android.Media;
-using Android.OS;
 using Android.Text;
 using Android.Views;
 using Android.Widget;
-using AndroidX.Media3.ExoPlayer;
 using EvvaDex.Android.Foundation;
-using System.Collections.Generic;
-using System.Text.Json;
 using Color = Android.Graphics.Color;
 using Uri = Android.Net.Uri;
 using View = Android.Views.View;

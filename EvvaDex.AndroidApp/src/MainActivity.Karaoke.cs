@@ -1,4 +1,4 @@
-using Android.App; using Android.Content; using Android.Content.Res; using Android.Graphics; using Android.Graphics.Drawables; using Android.Media; using Android.OS; using Android.Views; using Android.Widget; using AndroidX.Media3.DataSource; using AndroidX.Media3.ExoPlayer; using AndroidX.Media3.ExoPlayer.Source; using AndroidX.Media3.UI; using EvvaDex.Android.Foundation; using System.Reflection; using System.Security.Cryptography; using System.Text.Json; namespace EvvaDex.AndroidApp; public sealed partial class MainActivity:Activity{
+using Android.App; using Android.Content; using Android.OS; using Android.Views; using Android.Widget; using EvvaDex.Android.Foundation; namespace EvvaDex.AndroidApp; public sealed partial class MainActivity:Activity{
 /// <summary>
 /// If loading fails, saving is disabled so unreadable saved data is never overwritten with an empty
 /// list.

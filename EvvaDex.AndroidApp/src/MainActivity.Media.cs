@@ -2,12 +2,10 @@ using Android.App;
 using Android.Content;
 using Android.Content.Res;
 using Android.Graphics.Drawables;
-using Android.OS;
 using Android.Text;
 using Android.Views;
 using Android.Widget;
 using EvvaDex.Android.Foundation;
-using System.Text.Json;
 using AAlertDialog = Android.App.AlertDialog;
 using AColor = Android.Graphics.Color;
 

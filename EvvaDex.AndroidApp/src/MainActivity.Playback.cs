@@ -6,7 +6,6 @@ using Android.Views;
 using Android.Widget;
 using AndroidX.Media3.Common;
 using EvvaDex.Android.Foundation;
-using EvvaDex.Infrastructure;
 using AndroidUri = Android.Net.Uri;
 
 namespace EvvaDex.AndroidApp;

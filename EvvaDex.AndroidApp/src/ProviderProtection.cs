@@ -1,8 +1,4 @@
 using System.Text;
-using Android.Content;
-using Android.OS;
-using Android.Views;
-using Android.Widget;
 using EvvaDex.Android.Foundation;
 using Java.Security;
 
