@@ -1,4 +1,3 @@
-using System.Net.Http;
 using EvvaDex.Core;
 using EvvaDex.Infrastructure;
 

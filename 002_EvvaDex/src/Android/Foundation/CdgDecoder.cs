@@ -1,5 +1,4 @@
 namespace EvvaDex.Android.Foundation;
-using System.Buffers.Binary;
 /// <summary>
 /// Keeps a 300x216 grid of 4-bit palette indices and replays fixed 24-byte packets up to a playback
 /// time.

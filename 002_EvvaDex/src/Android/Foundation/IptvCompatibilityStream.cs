@@ -1,6 +1,5 @@
 namespace EvvaDex.Android.Foundation;
 using System.Net;
-using System.Net.Http.Headers;
 public sealed class IptvCompatibilityStream:IDisposable
 {
     readonly HttpClient client; HttpResponseMessage? response; Stream? stream;

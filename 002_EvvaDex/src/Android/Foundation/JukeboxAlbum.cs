@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace EvvaDex.Android.Foundation;
 
 /// <summary>An album as the jukebox UI sees it.</summary>

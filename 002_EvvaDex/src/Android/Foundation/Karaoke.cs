@@ -1,6 +1,3 @@
-using System;
-using System.Text.Json;
-
 namespace EvvaDex.Android.Foundation;
 
 /// <summary>An audio+CD+G karaoke song.</summary>

@@ -1,7 +1,3 @@
-using System.Net.Http.Headers;
-using System.Text.Json;
-using System.Security.Cryptography;
-
 namespace EvvaDex.Android.Foundation;
 
 public sealed record SavedProvider(
