@@ -106,7 +106,7 @@ public sealed class RadioBrowserDirectory : IRadioDirectory, IDisposable
                     // The buffer never grows past 2 MiB, even when the stated size was absent or
                     // understated.
                     using var data = new MemoryStream();
-                    await IptvHttp.CopyAsync(response, data, 2u << 20, "Directory response too large", deadline.Token);
+                    await IptvHttp.CopyAsync(response, data, 2 << 20, "Directory response too large", deadline.Token);
                     var json = System.Text.Encoding.UTF8.GetString(data.ToArray());
                     using var parsed = JsonDocument.Parse(json, new JsonDocumentOptions { MaxDepth = 16 });
                     // Only arrays are cached, so ParseStations and CategoriesAsync can call

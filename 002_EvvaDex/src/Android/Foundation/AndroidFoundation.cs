@@ -62,13 +62,13 @@ public sealed class AndroidProvider : IDisposable
 
     public AndroidProvider(string server, string username, string password, HttpMessageHandler? handler = null)
     {
-        var base_ = IptvProviderClient.ValidateServer(server);
+        var baseAddress = IptvProviderClient.ValidateServer(server);
         // The session only accepts an HTTPS provider address, even when the server itself
         // validates.
-        if (base_.Scheme != Uri.UriSchemeHttps) throw new ArgumentException("Use your provider's HTTPS address.");
+        if (baseAddress.Scheme != Uri.UriSchemeHttps) throw new ArgumentException("Use your provider's HTTPS address.");
         if (string.IsNullOrWhiteSpace(username) || string.IsNullOrEmpty(password) || username.Length > 512 ||
             password.Length > 512) throw new ArgumentException("Enter your provider login details.");
-        login = new(base_.AbsoluteUri, username, password);
+        login = new(baseAddress.AbsoluteUri, username, password);
         // Redirects and cookies are off on the default handler; a handler passed in is used as
         // given.
         handler ??= new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false };

@@ -63,13 +63,13 @@ public sealed class CdgDecoder
             int deltaY = ((data[2] >> 4) & 3) == 1 ? 12 : ((data[2] >> 4) & 3) == 2 ? -12 : 0;
             if (deltaX == 0 && deltaY == 0) break;
             // Shifting in place would read pixels already overwritten, so reads come from a copy.
-            var source = (byte[])pixels.Clone();
+            var copy = (byte[])pixels.Clone();
             for (int y = 0; y < Height; y++) for (int x = 0; x < Width; x++)
             {
                 int sourceX = x - deltaX, sourceY = y - deltaY;
                 // Code 20 fills pixels that came in from outside with a colour; code 24 wraps them
                 // from the opposite edge.
-                pixels[y * Width + x] = (p[1] & 63) == 20 && (sourceX < 0 || sourceX >= Width || sourceY < 0 || sourceY >= Height) ? (byte)(data[0] & 15) : source[((sourceY + Height) % Height) * Width + (sourceX + Width) % Width];
+                pixels[y * Width + x] = (p[1] & 63) == 20 && (sourceX < 0 || sourceX >= Width || sourceY < 0 || sourceY >= Height) ? (byte)(data[0] & 15) : copy[((sourceY + Height) % Height) * Width + (sourceX + Width) % Width];
             }
             break;
         case 30: case 31:

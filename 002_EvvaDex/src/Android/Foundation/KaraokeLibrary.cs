@@ -36,7 +36,7 @@ public static class KaraokeLibrary
         // Only content URIs granted exactly are kept here; tree grants are not consulted, unlike
         // SavedLibraryStore.
         bool granted(string s) => Uri.TryCreate(s, UriKind.Absolute, out var u) && u.Scheme == "content" && grants.Contains(s);
-        var valid = songs.Where(s => s is not null && granted(s.Audio!) && granted(s.Cdg!)).DistinctBy(s => s.Audio).Take(2_000)
+        var valid = songs.Where(s => s is not null && granted(s.Audio) && granted(s.Cdg)).DistinctBy(s => s.Audio).Take(2_000)
             .Select(s => s with { Title = AndroidLibrary.SafeTitle(s.Title) }).ToArray();
         // Audio requests must point at a song already kept in the snapshot; artwork and music data
         // are removed before saving.

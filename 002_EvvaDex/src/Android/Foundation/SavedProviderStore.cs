@@ -44,10 +44,10 @@ public sealed class SavedProviderStore
     {
         Validate(provider);
         var plain = JsonSerializer.SerializeToUtf8Bytes(provider);
-        byte[] protected_;
+        byte[] encrypted;
         try
         {
-            protected_ = protection.Protect(plain);
+            encrypted = protection.Protect(plain);
         }
         finally
         {
@@ -55,14 +55,14 @@ public sealed class SavedProviderStore
         }
 
         // The same 32 KiB limit as Load, so a saved file can always be read back.
-        if (protected_.Length == 0 || protected_.Length > 32 * 1024) throw new InvalidDataException("Invalid protected provider.");
+        if (encrypted.Length == 0 || encrypted.Length > 32 * 1024) throw new InvalidDataException("Invalid protected provider.");
         Directory.CreateDirectory(Path.GetDirectoryName(file)!);
         // Writing to a temporary file and then moving it over the target means a failed write
         // leaves the old file in place.
         var temp = file + ".tmp";
         try
         {
-            File.WriteAllBytes(temp, protected_);
+            File.WriteAllBytes(temp, encrypted);
             File.Move(temp, file, true);
         }
         finally
